@@ -1,0 +1,10 @@
+namespace GarveDor.Models
+{
+    public enum BluetoothOpResult
+    {
+        OK,
+        PermissionDenied,
+        Disconnected,
+        Error
+    }
+}

@@ -1,0 +1,11 @@
+namespace GarveDor.Models
+{
+    public static class BluetoothValueFormat
+    {
+        public enum Type
+        {
+            AsciiString,
+            Integer
+        }
+    }
+}

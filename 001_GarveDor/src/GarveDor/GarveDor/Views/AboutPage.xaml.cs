@@ -1,0 +1,32 @@
+using GarveDor.Models;
+using GarveDor.Services;
+using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Xamarin.Forms.Xaml;
+
+namespace GarveDor.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class AboutPage : ContentPage
+    {
+        AppInfo _viewModel;
+
+        public AboutPage()
+        {
+            InitializeComponent();
+
+            BindingContext = _viewModel = new AppInfo();
+            _viewModel.AppName = DependencyService.Get<IAppInfo>().GetAppName();
+            _viewModel.CopyRight = DependencyService.Get<IAppInfo>().GetCopyRight();
+            _viewModel.VersionNumber = DependencyService.Get<IAppInfo>().GetVersionNumber();
+            _viewModel.BuildNumber = DependencyService.Get<IAppInfo>().GetBuildNumber();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            var insets = this.On<Xamarin.Forms.PlatformConfiguration.iOS>().SafeAreaInsets();
+            Header.HeightRequest += insets.Top;
+        }
+    }
+}
