@@ -45,7 +45,7 @@ namespace GarveDor.Views {
         async void Handle_Play(object sender, EventArgs e) {
             var cmd = Cmd.Text;
             var result = await _viewModel.StartDebug (cmd);
-            if (result != BluetoothOpResult.Success) {
+            if (result != BluetoothOpResult.OK) {
                 string msg = "Unable to submit command: ";
                 msg += result == BluetoothOpResult.PermissionDenied ? "Permission denied." : "Not connected";
                 await DisplayAlert ("Error", msg, "OK");

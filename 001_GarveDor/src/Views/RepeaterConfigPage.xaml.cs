@@ -9,8 +9,7 @@ using GarveDor.Services;
 using GarveDor.Models;
 using GarveDor.Helpers;
 using System.ComponentModel;
-using GarveDor.Models.DeviceConfiguration;
-using GarveDor.Models.Webworx;
+using static GarveDor.Models.DeviceConfiguration;
 using Plugin.Settings.Abstractions;
 using SelectionChangedEventArgs = Syncfusion.XForms.ComboBox.SelectionChangedEventArgs;
 
@@ -37,7 +36,7 @@ namespace GarveDor.Views
 
         private async void Handle_ViewModelChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != nameof(_viewModel.ViewModel))
+            if (e.PropertyName != "ViewModel")
                 return;
 
             SetBusy(false);

@@ -9,9 +9,8 @@ using GarveDor.Services;
 using GarveDor.Models;
 using GarveDor.Helpers;
 using System.ComponentModel;
-using GarveDor.Models.DeviceConfiguration;
+using static GarveDor.Models.DeviceConfiguration;
 using System.Collections.Generic;
-using GarveDor.Models.Webworx;
 using Plugin.Settings.Abstractions;
 using SelectionChangedEventArgs = Syncfusion.XForms.ComboBox.SelectionChangedEventArgs;
 using TimeZoneInfo = GarveDor.Models.TimeZoneInfo;
@@ -39,7 +38,7 @@ namespace GarveDor.Views
 
         private async void Handle_ViewModelChangedAsync(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != nameof(_viewModel.ViewModel))
+            if (e.PropertyName != "ViewModel")
                 return;
 
             SetBusy(false);

@@ -16,6 +16,7 @@ namespace GarveDor.Views
 
         private string _serialNumber;
         private List<PortSensorInfo> _sensorInfo;
+        private List<PortSensorInfo> _currentSensors;
         private List<SfCheckBox> _checkBoxes;
         private List<string> _lockedSensorUnits;
         private string _sensorUnit1;
@@ -30,7 +31,7 @@ namespace GarveDor.Views
             _serialNumber = serialNumber;
             _saveResult = saveResult;
 
-            _sensorInfo = currentSensors;
+            _currentSensors = currentSensors ?? new List<PortSensorInfo>();
             _checkBoxes = new List<SfCheckBox>();
 
             _lockedSensorUnits = lockedSensorUnits;
@@ -57,14 +58,14 @@ namespace GarveDor.Views
                 BusyIndicator.IsVisible = true;
                 BusyIndicator.IsBusy = true;
 
-                var sensorTypes = await GarveDorApi.GetAvailableSensors();
+                var sensorTypes = _sensorInfo = await new Services.ApiServices().GetPortSensorInfoAsync(_serialNumber);
 
                 foreach (var sensorType in sensorTypes)
                 {
                     SfCheckBox checkbox = new SfCheckBox();
                     checkbox.Text = sensorType.DisplayName;
 
-                    var sensor = _sensorInfo.FirstOrDefault(s => s.DisplayName == sensorType.DisplayName);
+                    var sensor = _currentSensors.FirstOrDefault(s => s.DisplayName == sensorType.DisplayName);
 
                     if (sensor != null)
                     {

@@ -44,6 +44,22 @@ namespace GarveDor.Views
             InitializePage();
         }
 
+        void InitializePage()
+        {
+            BindingContext = _viewModel = new BluetoothPickerViewModel();
+            _ble = Plugin.BLE.CrossBluetoothLE.Current;
+
+            // The "Connecting..." popup, with a button to cancel the connection.
+            _cancelButton = new Syncfusion.XForms.Buttons.SfButton { Text = "Cancel" };
+            _cancelButton.Clicked += Cancel_Connect;
+            _contentTemplateView = new DataTemplate(() => new StackLayout { Children = { new Label { Text = "Connecting..." }, _cancelButton } });
+            _popupLayout = new SfPopupLayout();
+            _popupLayout.PopupView.ShowHeader = false;
+            _popupLayout.PopupView.ShowFooter = false;
+            _popupLayout.PopupView.ContentTemplate = _contentTemplateView;
+            Layout.Children.Add(_popupLayout);
+        }
+
         void Cancel_Connect(object sender, EventArgs e)
         {
             if (_connectingDevice != null)
@@ -185,6 +201,20 @@ namespace GarveDor.Views
 
             _pushingPage = true;
             await Navigation.PushAsync(new BluetoothSaveUsbPage(ref _connectedDevice));
+        }
+
+        private async void Handle_Services(object sender, EventArgs e)
+        {
+            this.BtDevices.ResetSwipe(true);
+
+            if (_connectedDevice == null)
+            {
+                await DisplayAlert("Connection Error", "This device is not currently connected", "OK");
+                return;
+            }
+
+            _pushingPage = true;
+            await Navigation.PushAsync(new BluetoothServicesPage(ref _connectedDevice));
         }
 
         private async void Handle_ItemTapped(object sender, EventArgs e)

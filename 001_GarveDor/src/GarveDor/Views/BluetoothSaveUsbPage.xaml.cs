@@ -4,6 +4,7 @@ using GarveDor.Models;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Xamarin.Forms.PlatformConfiguration;
 using System.Threading;
 
 

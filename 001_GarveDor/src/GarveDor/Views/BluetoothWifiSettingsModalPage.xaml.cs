@@ -41,7 +41,7 @@ namespace GarveDor.Views
 
             var loadResult = await _viewModel.LoadData();
 
-            if (loadResult != BluetoothOpResult.Ok)
+            if (loadResult != BluetoothOpResult.OK)
             {
                 SetBusy(false);
 
@@ -63,7 +63,7 @@ namespace GarveDor.Views
             var saveResult = await _viewModel.SaveSettings();
             SetBusy(false);
 
-            if (saveResult != BluetoothOpResult.Ok)
+            if (saveResult != BluetoothOpResult.OK)
             {
                 string errMsg = "The settings could not be saved: ";
                 errMsg += (saveResult == BluetoothOpResult.PermissionDenied) ? "Permission denied." : "Not connected";

@@ -20,6 +20,23 @@ namespace GarveDor.Views
         private Entry _txInput;
         private Entry _hexInput;
 
+        public BluetoothCharacteristicsPage(Plugin.BLE.Abstractions.Contracts.IService service)
+        {
+            InitializeComponent();
+            BindingContext = _viewModel = new BluetoothCharacteristicViewModel(service);
+
+            _txInput = new Entry { Placeholder = "Text" };
+            _txInput.TextChanged += _txInput_TextChanged;
+            _txInput.Focused += _txInput_Focused;
+            _hexInput = new Entry { Placeholder = "Hex" };
+            _hexInput.TextChanged += _hexInput_TextChanged;
+            _hexInput.Focused += _hexInput_Focused;
+
+            WriteDialog.PopupView.ContentTemplate = new DataTemplate(InputViews);
+            WriteDialog.PopupView.AcceptCommand = new WriteCommand(this);
+            WriteDialog.PopupView.DeclineCommand = new CancelWriteCommand(this);
+        }
+
         private class WriteCommand : ICommand
         {
             private BluetoothCharacteristicsPage _thisPage;

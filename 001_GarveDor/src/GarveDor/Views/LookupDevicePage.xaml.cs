@@ -4,6 +4,7 @@ using GarveDor.Services;
 using GarveDor.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.Xaml;
 
 namespace GarveDor.Views

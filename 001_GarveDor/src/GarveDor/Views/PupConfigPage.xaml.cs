@@ -6,7 +6,7 @@ using Syncfusion.ListView.XForms;
 using Syncfusion.XForms.ComboBox;
 using GarveDor.ViewModels;
 using GarveDor.Models;
-using GarveDor.Models.DeviceConfiguration;
+using static GarveDor.Models.DeviceConfiguration;
 using GarveDor.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -178,7 +178,7 @@ namespace GarveDor.Views
             OperationResult result = await _viewModel.SaveConfiguration();
             SetBusy(false);
 
-            if (result.Status != OperationResult.ResultCode.Success)
+            if (result.Status != OperationResult.OperationStatusType.OK)
             {
                 string msg = "The configuration could not be saved: ";
                 msg += result.Message;
@@ -261,7 +261,7 @@ namespace GarveDor.Views
             var result = await _viewModel.SetNorth();
             SetBusy(false);
 
-            if (result != BluetoothOpResult.Success)
+            if (result != BluetoothOpResult.OK)
             {
                 string msg = "The anemometer could not be calibrated: ";
                 msg += result == BluetoothOpResult.PermissionDenied ? "Permission denied." : "Not connected";
@@ -309,7 +309,7 @@ namespace GarveDor.Views
         {
             var result = await _viewModel.LoadData();
 
-            if (result != BluetoothOpResult.Success)
+            if (result != BluetoothOpResult.OK)
             {
                 string msg = "Unknown error";
                 switch (result)

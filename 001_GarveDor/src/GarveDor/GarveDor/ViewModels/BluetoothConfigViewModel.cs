@@ -431,12 +431,12 @@ namespace GarveDor.ViewModels
 
         private byte[] EncodeTimeZoneOffset ()
         {       
-            return new byte[] { (byte)(int)(TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes/15), 0 };
+            return new byte[] { (byte)(int)(System.TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes/15), 0 };
         }
 
         private byte[] EncodeTimeZoneHandle ()
         {
-            string id = TimeZoneInfo.Local.Id.Replace ("Standard Time", "").
+            string id = System.TimeZoneInfo.Local.Id.Replace ("Standard Time", "").
                 Replace ("Central", "Cen").Replace ("Time Zone", "");
             id = Regex.Replace (id, "[^A-Za-z0-9]", "");
             int length = id.Length;

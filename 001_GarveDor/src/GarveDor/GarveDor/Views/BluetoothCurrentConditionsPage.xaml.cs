@@ -45,7 +45,7 @@ namespace GarveDor.Views
         async void RefreshCurrentConditions()
         {
             BluetoothOpResult result = await _viewModel.LoadData();
-            if(result != BluetoothOpResult.Success)
+            if(result != BluetoothOpResult.OK)
             {
                 Heading.IsVisible = false;
                 UploadButton.IsVisible = false;
@@ -70,7 +70,7 @@ namespace GarveDor.Views
         async void Handle_Upload(object sender, EventArgs e)
         { 
             BluetoothOpResult result = await _viewModel.ForceUpload();
-            if (result != BluetoothOpResult.Success)
+            if (result != BluetoothOpResult.OK)
             {
                 await DisplayAlert("Error", result == BluetoothOpResult.PermissionDenied ? "Permission denied" : "Not Connected",
                     "OK");

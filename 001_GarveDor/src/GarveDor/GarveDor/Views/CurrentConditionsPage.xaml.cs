@@ -6,7 +6,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 
 using GarveDor.ViewModels;
-using GarveDor.Models.CurrentConditionsData;
+using static GarveDor.Models.CurrentConditionsData;
 using GarveDor.Helpers;
 using GarveDor.Services;
 

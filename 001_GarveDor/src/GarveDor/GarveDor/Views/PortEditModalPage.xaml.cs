@@ -1,6 +1,6 @@
 using GarveDor.Helpers;
 using GarveDor.Models;
-using GarveDor.Models.DeviceConfiguration;
+using static GarveDor.Models.DeviceConfiguration;
 using GarveDor.Services;
 using GarveDor.ViewModels;
 using System;

@@ -117,7 +117,7 @@ namespace GarveDor.ViewModels
                 string data = Encoding.UTF8.GetString(b, 0, b.Length);
                 _Configuration = new DeviceConfiguration();
                 var opResult = await _Configuration.InitCfgFromHeader(data);
-                if (opResult.Status != OperationResult.OperationResultStatus.Ok)
+                if (opResult.Status != OperationResult.OperationStatusType.OK)
                 {
                     BluetoothErrorMessage = opResult.Message;
                     return BluetoothOpResult.Error;
@@ -270,7 +270,7 @@ namespace GarveDor.ViewModels
                             string value;
                             string units;
                             int defUnitId = sensorMap[sensorTypeId].DefaultUnitId ?? 0;
-                            if (_prefUnits.ContainsKey(defUnitId) && _prefUnits[defUnitId].UnitId != defUnitId && UnitConversion.Convert(measurements[measNdx], defUnitId, _prefUnits[defUnitId].UnitId, out value))
+                            if (_prefUnits.ContainsKey(defUnitId) && _prefUnits[defUnitId].Id != defUnitId && UnitConversion.Convert(measurements[measNdx], defUnitId, _prefUnits[defUnitId].Id, out value))
                             {
                                 units = _prefUnits[defUnitId].Name;
                             }

@@ -1,6 +1,8 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Xamarin.Forms.PlatformConfiguration;
+using Page = Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page;
 using Xamarin.Forms.Xaml;
 using GarveDor.Models;
 using GarveDor.ViewModels;
@@ -31,7 +33,7 @@ namespace GarveDor.Views
 
 			SetBusy(true);
 			var result = await _viewModel.LoadData();
-			if (result != BluetoothOpResult.Success)  // something went wrong - show message
+			if (result != BluetoothOpResult.OK)  // something went wrong - show message
 			{
 				SetBusy(false);
 				var msg = "Could not retrieve current modem settings: ";
@@ -52,7 +54,7 @@ namespace GarveDor.Views
 			SetBusy(true);
 			var result = await _viewModel.SaveSettings();
 			SetBusy(false);
-			if (result != BluetoothOpResult.Success)  // something went wrong - show message
+			if (result != BluetoothOpResult.OK)  // something went wrong - show message
 			{
 				var msg = "The settings could not be saved: ";
 				msg += result == BluetoothOpResult.PermissionDenied ? "Permission denied." : "Not connected";

@@ -9,7 +9,7 @@ using GarveDor.Helpers;
 using GarveDor.Models;
 using System.Linq;
 using GarveDor.Services;
-using GarveDor.Models.DeviceConfiguration;
+using static GarveDor.Models.DeviceConfiguration;
 
 namespace GarveDor.Views
 {

@@ -1,0 +1,6 @@
+namespace GarveDor.Helpers
+{
+    public static class Globals
+    {
+    }
+}

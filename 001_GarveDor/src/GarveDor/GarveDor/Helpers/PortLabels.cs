@@ -1,0 +1,12 @@
+namespace GarveDor.Helpers
+{
+    // The names of a device's ports.
+    public class PortLabels
+    {
+        public PortLabels(string serialNumber)
+        {
+        }
+
+        public string Name(string portLetter) => "Port " + portLetter;
+    }
+}

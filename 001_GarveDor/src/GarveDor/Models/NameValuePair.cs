@@ -1,0 +1,8 @@
+namespace GarveDor.Models
+{
+    public class NameValuePair
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
+    }
+}

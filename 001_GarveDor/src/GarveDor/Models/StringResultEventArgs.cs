@@ -1,0 +1,9 @@
+using System;
+
+namespace GarveDor.Models
+{
+    public class StringResultEventArgs : EventArgs
+    {
+        public string Result { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace GarveDor.Models
+{
+    public class TaskResponse
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,81 @@
+// Test helper: starts the app as Android does (MainActivity.OnCreate), with a fresh phone, against the web API
+// stand-in on loopback, and drives it through the text screen.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using GarveDor.Droid;
+using GarveDor.Helpers;
+using Microsoft.AspNetCore.Builder;
+using Xamarin.Forms.Platform.Android;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GarveDor.Tests
+{
+    public sealed class Phone : IDisposable
+    {
+        readonly WebApplication _server;
+        readonly SynchronizationContext _previous = SynchronizationContext.Current;
+
+        public Phone(string data = null, string loggers = null, string position = null, bool serverRunning = true)
+        {
+            Home = Directory.CreateTempSubdirectory("garvedor").FullName;
+            Environment.SetEnvironmentVariable("GARVEDOR_HOME", Home);
+            Environment.SetEnvironmentVariable("GARVEDOR_LOGGERS", loggers == null ? null : Write("loggers.json", loggers));
+            Environment.SetEnvironmentVariable("GARVEDOR_POSITION", position);
+            _server = GarveDor.Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--data", data == null ? Path.Combine(AppContext.BaseDirectory, "data.json") : Write("data.json", data) });
+            _server.StartAsync().Wait();
+            Environment.SetEnvironmentVariable("GARVEDOR_API", _server.Urls.First() + "/API/");
+            if (!serverRunning)
+            {
+                _server.StopAsync().Wait();
+            }
+
+            // The app's caches and the simulated loggers live as long as the process: each phone starts afresh.
+            SoilInfo.Deallocate();
+            SensorInfo.Deallocate();
+            ModelInfo.Deallocate();
+            PreferredUnitInfo.Deallocate();
+            Plugin.BLE.Simulation.SimulatedLoggers.Reload();
+
+            FormsAppCompatActivity.Interactive = false;
+            var activity = new MainActivity();
+            typeof(MainActivity).GetMethod("OnCreate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(activity, new object[] { null });
+            Screen = activity.Screen;
+        }
+
+        public string Home { get; }
+        public TextScreen Screen { get; }
+
+        // Runs commands on the text screen and returns the screen after the last one.
+        public string Do(params string[] commands)
+        {
+            var shown = Screen.Show();
+            foreach (var command in commands)
+            {
+                shown = Screen.Do(command);
+            }
+            return shown;
+        }
+
+        public string LogIn(string user = "grower@example.com", string password = "grow123")
+        {
+            return Do("type Email " + user, "type Password " + password, "tap Login");
+        }
+
+        string Write(string name, string text)
+        {
+            var path = Path.Combine(Home, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        public void Dispose()
+        {
+            SynchronizationContext.SetSynchronizationContext(_previous);
+            _server.StopAsync().Wait();
+        }
+    }
+}
