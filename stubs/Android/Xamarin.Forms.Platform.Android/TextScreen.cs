@@ -549,8 +549,9 @@ namespace Xamarin.Forms.Platform.Android
                     return;
                 case SfComboBox comboBox:
                     var choices = Items(comboBox.DataSource).Select(i => Display(i, comboBox.DisplayMemberPath)).ToList();
-                    Add(lines, indent, $"{e.StyleId}: {Display(comboBox.SelectedItem, comboBox.DisplayMemberPath) ?? "(none)"}"
-                        + (choices.Count > 0 ? "  (choices: " + string.Join(" | ", choices) + ")" : ""), e);
+                    var fieldName = e.StyleId ?? LabelBefore(e);
+                    Add(lines, indent, $"{fieldName}: {Display(comboBox.SelectedItem, comboBox.DisplayMemberPath) ?? "(none)"}"
+                        + (choices.Count > 0 ? "  (choices: " + string.Join(" | ", choices) + ")" : ""), e, shownText: fieldName);
                     return;
                 case SfPicker picker:
                     if (picker.IsOpen)
@@ -647,6 +648,14 @@ namespace Xamarin.Forms.Platform.Android
             {
                 Walk(child, lines, indent);
             }
+        }
+
+        // An unnamed field goes by the label just before it, as a form shows it.
+        static string LabelBefore(Element e)
+        {
+            var siblings = (e.Parent as Layout<View>)?.Children;
+            int index = siblings?.IndexOf(e as View) ?? -1;
+            return index > 0 && siblings[index - 1] is Label label ? label.Text : null;
         }
 
         void WalkChild(Element child, List<string> lines, string indent)

@@ -64,7 +64,7 @@ namespace GarveDor.ViewModels
 
             Alerts.Clear();
 
-            foreach (AlertStatus device in _allAlerts)
+            foreach (AlertStatus device in _allAlerts ?? new List<AlertStatus>())
             {
                 FormattedString formattedString = new FormattedString();
 
@@ -111,7 +111,7 @@ namespace GarveDor.ViewModels
 
             Alerts.Clear();
 
-            foreach (AlertStatus device in _allAlerts)
+            foreach (AlertStatus device in _allAlerts ?? new List<AlertStatus>())
             {
                 FormattedString formattedString = new FormattedString();
 

@@ -54,7 +54,7 @@ namespace GarveDor.Views
             }
 
             var deviceInfo = await apiServices.LookupSerialNumberAsync(serialNumber);
-            if (deviceInfo.NoEquipmentFound)
+            if (deviceInfo?.NoEquipmentFound != false)
             {
                 DataGrid.IsVisible = false;
                 Status.Text = "No equipment found with that serial number";

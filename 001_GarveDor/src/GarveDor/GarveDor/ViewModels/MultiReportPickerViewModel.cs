@@ -133,6 +133,7 @@ namespace GarveDor.ViewModels
 
         public void UnselectDevice(SelectedDeviceData device)
         {
+            UpdateSensors(device, new List<PortSensorInfo>());
             UnselectedDevices.Add(device);
             SelectedDevices.Remove(device);
             DevicesVisible = SelectedDevices.Count > 0;
