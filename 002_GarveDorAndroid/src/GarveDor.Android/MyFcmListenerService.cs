@@ -46,6 +46,13 @@ namespace GarveDor.Droid
 
             var notificationManager = NotificationManager.FromContext(this);
             notificationManager.Notify(0, notificationBuilder.Build());
+
+            // Show it in the app too while it runs (App's "Notification" message).
+            if (Xamarin.Forms.Application.Current is App app)
+            {
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Xamarin.Forms.MessagingCenter.Send(app, "Notification",
+                    Newtonsoft.Json.JsonConvert.SerializeObject(new Models.Notification { Title = "Alert Notification", Message = messageBody })));
+            }
         }
 
 
