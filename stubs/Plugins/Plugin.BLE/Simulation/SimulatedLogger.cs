@@ -151,7 +151,7 @@ namespace Plugin.BLE.Simulation
             {
                 _pulse?.Dispose();
                 _link = link;
-                _unlocked = false;
+                _unlocked = _password.Length == 0;   // a logger without a write-protect key needs no unlocking
                 _passwordChanged = false;
                 _lastUploadSent = -1;
                 _usbWaiting = false;
