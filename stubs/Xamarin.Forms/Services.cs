@@ -332,7 +332,18 @@ namespace Xamarin.Forms.Internals
         // Counts the HTTP requests on the wire, from the HttpClient diagnostics.
         sealed class HttpActivity : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
         {
-            public static int InFlight;
+            static readonly HashSet<object> _requests = new HashSet<object>();
+
+            public static int InFlight
+            {
+                get
+                {
+                    lock (_requests)
+                    {
+                        return _requests.Count;
+                    }
+                }
+            }
 
             public void OnNext(DiagnosticListener listener)
             {
@@ -344,13 +355,17 @@ namespace Xamarin.Forms.Internals
 
             public void OnNext(KeyValuePair<string, object> value)
             {
-                if (value.Key == "System.Net.Http.HttpRequestOut.Start")
+                var request = value.Value?.GetType().GetProperty("Request")?.GetValue(value.Value);
+                lock (_requests)
                 {
-                    Interlocked.Increment(ref InFlight);
-                }
-                else if (value.Key == "System.Net.Http.HttpRequestOut.Stop")
-                {
-                    Interlocked.Decrement(ref InFlight);
+                    if (value.Key == "System.Net.Http.HttpRequestOut.Start")
+                    {
+                        _requests.Add(request);
+                    }
+                    else if (value.Key == "System.Net.Http.HttpRequestOut.Stop" || value.Key == "System.Net.Http.Exception")
+                    {
+                        _requests.Remove(request);
+                    }
                 }
             }
 

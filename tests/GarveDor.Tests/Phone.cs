@@ -7,7 +7,10 @@ using System.Reflection;
 using System.Threading;
 using GarveDor.Droid;
 using GarveDor.Helpers;
+using GarveDor.Server;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Xamarin.Forms.Platform.Android;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -19,19 +22,16 @@ namespace GarveDor.Tests
         readonly WebApplication _server;
         readonly SynchronizationContext _previous = SynchronizationContext.Current;
 
-        public Phone(string data = null, string loggers = null, string position = null, bool serverRunning = true)
+        // data: changes to the sample data of the web API; loggers: changes to the sample simulated loggers.
+        public Phone(Action<JObject> data = null, Action<JObject> loggers = null, string position = null)
         {
             Home = Directory.CreateTempSubdirectory("garvedor").FullName;
             Environment.SetEnvironmentVariable("GARVEDOR_HOME", Home);
-            Environment.SetEnvironmentVariable("GARVEDOR_LOGGERS", loggers == null ? null : Write("loggers.json", loggers));
+            Environment.SetEnvironmentVariable("GARVEDOR_LOGGERS", Write("loggers.json", loggers));
             Environment.SetEnvironmentVariable("GARVEDOR_POSITION", position);
-            _server = GarveDor.Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--data", data == null ? Path.Combine(AppContext.BaseDirectory, "data.json") : Write("data.json", data) });
+            _server = GarveDor.Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--data", Write("data.json", data) });
             _server.StartAsync().Wait();
             Environment.SetEnvironmentVariable("GARVEDOR_API", _server.Urls.First() + "/API/");
-            if (!serverRunning)
-            {
-                _server.StopAsync().Wait();
-            }
 
             // The app's caches and the simulated loggers live as long as the process: each phone starts afresh.
             SoilInfo.Deallocate();
@@ -48,6 +48,9 @@ namespace GarveDor.Tests
 
         public string Home { get; }
         public TextScreen Screen { get; }
+        public Store Store => _server.Services.GetRequiredService<Store>();
+
+        public void StopServer() => System.Threading.Tasks.Task.Run(() => _server.StopAsync()).Wait();
 
         // Runs commands on the text screen and returns the screen after the last one.
         public string Do(params string[] commands)
@@ -65,10 +68,23 @@ namespace GarveDor.Tests
             return Do("type Email " + user, "type Password " + password, "tap Login");
         }
 
-        string Write(string name, string text)
+        // Shows the screen until it holds the text, as a user waits for a device.
+        public string Until(string text, int seconds = 20)
         {
+            var shown = Screen.Show();
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); !shown.Contains(text) && DateTime.UtcNow < end; shown = Screen.Show())
+            {
+                Thread.Sleep(200);
+            }
+            return shown;
+        }
+
+        string Write(string name, Action<JObject> change)
+        {
+            var json = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, name)));
+            change?.Invoke(json);
             var path = Path.Combine(Home, name);
-            File.WriteAllText(path, text);
+            File.WriteAllText(path, json.ToString());
             return path;
         }
 

@@ -102,7 +102,7 @@ namespace Xamarin.Forms.Platform.Android
             {
                 Show();
             }
-            var error = Execute(command.Trim());
+            var error = Execute(command.TrimStart());
             _loop.RunUntilIdle(Timeout);
             return (error == null ? "" : error + "\n") + Render();
         }
@@ -111,7 +111,8 @@ namespace Xamarin.Forms.Platform.Android
         {
             var space = command.IndexOf(' ');
             var verb = space < 0 ? command : command.Substring(0, space);
-            var rest = space < 0 ? "" : command.Substring(space + 1).Trim();
+            var text = space < 0 ? "" : command.Substring(space + 1);
+            var rest = text.Trim();
             var alert = Alerts.Pending.LastOrDefault();
             if (alert != null && verb != "answer" && verb != "show" && verb != "back" && verb != "push")
             {
@@ -143,7 +144,7 @@ namespace Xamarin.Forms.Platform.Android
                     row.List.SendSwipe(row.Item);
                     return null;
                 case "type":
-                    return Type(rest);
+                    return Type(text);
                 case "pick":
                     return Pick(rest);
                 case "toggle":
@@ -252,7 +253,7 @@ namespace Xamarin.Forms.Platform.Android
             var target = FindPrefix(rest, t => t.Element is Entry, out var text);
             if (!(target?.Element is Entry entry))
             {
-                return $"No entry named {rest} is shown";
+                return $"No entry named {rest.Trim()} is shown";
             }
             entry.Text = text.Length > entry.MaxLength ? text.Substring(0, entry.MaxLength) : text;
             entry.SendCompleted();
@@ -319,16 +320,17 @@ namespace Xamarin.Forms.Platform.Android
                 ?? candidates.FirstOrDefault(t => Same(t.Name, name) || Same(t.Text, name) || Same(ImageName(t.Text), name));
         }
 
-        // "NAME TEXT": the longest shown name that starts the command, and the text after it.
+        // "NAME TEXT": the longest shown name that starts the command, and the text after it (as typed).
         Target FindPrefix(string rest, Func<Target, bool> where, out string text)
         {
             var words = rest.Split(' ');
-            for (int n = words.Length - 1; n >= 1; n--)
+            for (int n = words.Length; n >= 1; n--)
             {
-                var target = Find(string.Join(" ", words.Take(n)), where);
+                var name = string.Join(" ", words.Take(n));
+                var target = Find(name, where);
                 if (target != null)
                 {
-                    text = string.Join(" ", words.Skip(n));
+                    text = rest.Length > name.Length ? rest.Substring(name.Length + 1) : "";
                     return target;
                 }
             }
