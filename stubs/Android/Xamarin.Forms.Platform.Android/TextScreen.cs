@@ -547,7 +547,7 @@ namespace Xamarin.Forms.Platform.Android
                     }
                     return;
                 case SfCheckBox checkBox:
-                    Add(lines, indent, Named(e, $"[{(checkBox.IsChecked == true ? "x" : " ")}] {checkBox.Text}"), e);
+                    Add(lines, indent, Named(e, $"[{(checkBox.IsChecked == true ? "x" : " ")}] {checkBox.Text}") + (checkBox.IsEnabled ? "" : " (disabled)"), e);
                     return;
                 case SfComboBox comboBox:
                     var choices = Items(comboBox.DataSource).Select(i => Display(i, comboBox.DisplayMemberPath)).ToList();
