@@ -316,7 +316,11 @@ namespace Xamarin.Forms.Internals
                 }
                 var now = DateTime.UtcNow;
                 bool working = HttpActivity.InFlight > 0 || TimerDueWithin(TimeSpan.FromSeconds(3));
-                var settle = _operations > Alerts.Waiting ? TimeSpan.FromMilliseconds(700) : TimeSpan.FromMilliseconds(60);
+                var settle = _operations > Alerts.Waiting ? TimeSpan.FromMilliseconds(1000) : TimeSpan.FromMilliseconds(60);
+                if (HttpActivity.LastEvent > quietSince)
+                {
+                    quietSince = HttpActivity.LastEvent;
+                }
                 if (!working && now - quietSince >= settle)
                 {
                     return true;
@@ -333,6 +337,8 @@ namespace Xamarin.Forms.Internals
         sealed class HttpActivity : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
         {
             static readonly HashSet<object> _requests = new HashSet<object>();
+
+            public static DateTime LastEvent { get; private set; }
 
             public static int InFlight
             {
@@ -358,6 +364,7 @@ namespace Xamarin.Forms.Internals
                 var request = value.Value?.GetType().GetProperty("Request")?.GetValue(value.Value);
                 lock (_requests)
                 {
+                    LastEvent = DateTime.UtcNow;
                     if (value.Key == "System.Net.Http.HttpRequestOut.Start")
                     {
                         _requests.Add(request);
