@@ -1,6 +1,5 @@
 // Stand-in for the GarveDor cloud web API: login and the user's own settings. Token, security/*,
-// home/ChangeCustomer, usersettings/* and appmanager/* (UpdateInfo, plus Registrations so a test can read back
-// what UpdateInfo stored).
+// home/ChangeCustomer, usersettings/* and appmanager/UpdateInfo.
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -19,7 +18,6 @@ namespace GarveDor.Server
             routes.On("usersettings/GetUnitGroupsAnon", c => UnitGroups(c, null), anonymous: true);
             routes.On("usersettings/SaveUnitPrefs", SaveUnitPrefs);
             routes.On("appmanager/UpdateInfo", UpdateInfo);
-            routes.On("appmanager/Registrations", Registrations);
         }
 
         // OAuth-style password grant. Any Authorization or X-Spectrum-App header is ignored here.
@@ -149,9 +147,5 @@ namespace GarveDor.Server
             c.Store.Registrations[c.User.Str("Email")] = registration;
             return Reply.Empty();
         }
-
-        // Not part of the real API: the caller's stored registration, {} when there is none.
-        private static Reply Registrations(Call c) =>
-            Reply.Json(c.Store.Registrations.TryGetValue(c.User.Str("Email"), out var registration) ? registration.DeepClone() : new JObject());
     }
 }

@@ -193,8 +193,9 @@ namespace Xamarin.Forms.Internals
         readonly Queue<(SendOrPostCallback Callback, object State)> _queue = new Queue<(SendOrPostCallback, object)>();
         readonly List<(DateTime Due, TimeSpan Interval, Func<bool> Callback)> _timers = new List<(DateTime, TimeSpan, Func<bool>)>();
         readonly AutoResetEvent _signal = new AutoResetEvent(false);
+        // When each async void handler still running started, newest last (one that completes is taken as the newest).
+        readonly List<DateTime> _operations = new List<DateTime>();
         Thread _thread;
-        int _operations;
 
         static MainLoop()
         {
@@ -246,9 +247,31 @@ namespace Xamarin.Forms.Internals
             }
         }
 
-        public override void OperationStarted() => Interlocked.Increment(ref _operations);
+        public override void OperationStarted()
+        {
+            lock (_lock)
+            {
+                _operations.Add(DateTime.UtcNow);
+            }
+        }
 
-        public override void OperationCompleted() => Interlocked.Decrement(ref _operations);
+        public override void OperationCompleted()
+        {
+            lock (_lock)
+            {
+                _operations.RemoveAt(_operations.Count - 1);
+            }
+        }
+
+        // A handler that runs past an alert it awaits, or one started in the last 10 s: the app may still be
+        // working. Older ones wait for their user (a login page, say).
+        bool Working(DateTime now)
+        {
+            lock (_lock)
+            {
+                return _operations.Count > Alerts.Waiting && _operations.Any(t => now - t < TimeSpan.FromSeconds(10));
+            }
+        }
 
         internal void AddTimer(TimeSpan interval, Func<bool> callback)
         {
@@ -316,7 +339,7 @@ namespace Xamarin.Forms.Internals
                 }
                 var now = DateTime.UtcNow;
                 bool working = HttpActivity.InFlight > 0 || TimerDueWithin(TimeSpan.FromSeconds(3));
-                var settle = _operations > Alerts.Waiting ? TimeSpan.FromMilliseconds(1000) : TimeSpan.FromMilliseconds(60);
+                var settle = Working(now) ? TimeSpan.FromMilliseconds(1000) : TimeSpan.FromMilliseconds(60);
                 if (HttpActivity.LastEvent > quietSince)
                 {
                     quietSince = HttpActivity.LastEvent;

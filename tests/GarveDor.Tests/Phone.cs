@@ -69,15 +69,25 @@ namespace GarveDor.Tests
         }
 
         // Shows the screen until it holds the text, as a user waits for a device.
-        public string Until(string text, int seconds = 20)
+        public string Until(string text, int seconds = 20) => Until(shown => shown.Contains(text), seconds);
+
+        public string Until(Func<string, bool> shows, int seconds = 20)
         {
             var shown = Screen.Show();
-            for (var end = DateTime.UtcNow.AddSeconds(seconds); !shown.Contains(text) && DateTime.UtcNow < end; shown = Screen.Show())
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); !shows(shown) && DateTime.UtcNow < end; shown = Screen.Show())
             {
                 Thread.Sleep(200);
             }
             return shown;
         }
+
+        // On the Bluetooth picker: scans, connects to the logger in that row and taps one of its actions.
+        public string Connect(int row, string action)
+        {
+            return Do("tap ScanToggle", $"tap BtDevices#{row}", $"swipe BtDevices#{row}", "tap " + action);
+        }
+
+        public static Plugin.BLE.Simulation.SimulatedLogger Logger(string serial) => Plugin.BLE.Simulation.SimulatedLoggers.Find(serial);
 
         string Write(string name, Action<JObject> change)
         {
