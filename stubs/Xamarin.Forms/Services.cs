@@ -259,7 +259,10 @@ namespace Xamarin.Forms.Internals
         {
             lock (_lock)
             {
-                _operations.RemoveAt(_operations.Count - 1);
+                if (_operations.Count > 0)
+                {
+                    _operations.RemoveAt(_operations.Count - 1);
+                }
             }
         }
 
