@@ -108,18 +108,6 @@ namespace Xamarin.Forms
 
         public void SetValue(BindableProperty property, object value) => SetValueCore(property, value, SetFrom.Local);
 
-        public void ClearValue(BindableProperty property)
-        {
-            if (!_slots.TryGetValue(property, out var slot) || !slot.IsSet)
-            {
-                return;
-            }
-            var old = slot.Value;
-            slot.IsSet = false;
-            slot.Value = null;
-            Changed(property, old, property.DefaultValue);
-        }
-
         public bool IsSet(BindableProperty property) => _slots.TryGetValue(property, out var slot) && slot.IsSet;
 
         internal enum SetFrom { Local, Binding, Style, Dynamic, Inherited }

@@ -49,8 +49,6 @@ namespace Xamarin.Forms
         internal NameScope NameScope;
 
         public string StyleId { get; set; }
-        public string ClassId { get; set; }
-        public string AutomationId { get; set; }
 
         public Element Parent
         {
@@ -256,15 +254,12 @@ namespace Xamarin.Forms
         void OnResourcesChanged(object sender, EventArgs e) => ApplyDynamicResourcesDeep();
 
         public event EventHandler<FocusEventArgs> Focused;
-        public event EventHandler<FocusEventArgs> Unfocused;
 
         public bool Focus()
         {
             Focused?.Invoke(this, new FocusEventArgs(this, true));
             return true;
         }
-
-        public void Unfocus() => Unfocused?.Invoke(this, new FocusEventArgs(this, false));
 
         internal void Allocate(double width, double height)
         {
@@ -306,7 +301,6 @@ namespace Xamarin.Forms
 
     public sealed class TapGestureRecognizer : Element, IGestureRecognizer
     {
-        public int NumberOfTapsRequired { get; set; } = 1;
         public object CommandParameter { get; set; }
         public event EventHandler Tapped;
 

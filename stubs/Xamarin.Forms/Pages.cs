@@ -141,8 +141,6 @@ namespace Xamarin.Forms
             AddChild(root);
         }
 
-        public static View GetTitleView(BindableObject bindable) => (View)bindable.GetValue(TitleViewProperty);
-        public static void SetTitleView(BindableObject bindable, View value) => bindable.SetValue(TitleViewProperty, value);
 
         public Page RootPage => _stack.FirstOrDefault();
         public Page CurrentPage => _stack.LastOrDefault();
@@ -373,8 +371,6 @@ namespace Xamarin.Forms
         protected virtual void OnResume()
         {
         }
-
-        public Task SavePropertiesAsync() => Task.CompletedTask;
     }
 
     public class AppThemeChangedEventArgs : EventArgs

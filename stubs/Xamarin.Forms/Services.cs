@@ -8,14 +8,6 @@ using System.Threading;
 
 namespace Xamarin.Forms
 {
-    public enum TargetIdiom
-    {
-        Unsupported,
-        Phone,
-        Tablet,
-        Desktop,
-    }
-
     public static class Device
     {
         public const string iOS = "iOS";
@@ -23,7 +15,6 @@ namespace Xamarin.Forms
         public const string UWP = "UWP";
 
         public static string RuntimePlatform => Android;
-        public static TargetIdiom Idiom => TargetIdiom.Phone;
 
         public static void BeginInvokeOnMainThread(Action action)
         {

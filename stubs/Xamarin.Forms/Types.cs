@@ -38,7 +38,6 @@ namespace Xamarin.Forms
         public static Color Black => FromRgb(0, 0, 0);
         public static Color White => FromRgb(255, 255, 255);
         public static Color Red => FromRgb(255, 0, 0);
-        public static Color Green => FromRgb(0, 128, 0);
         public static Color Blue => FromRgb(0, 0, 255);
         public static Color Yellow => FromRgb(255, 255, 0);
         public static Color Gray => FromRgb(128, 128, 128);
@@ -148,8 +147,6 @@ namespace Xamarin.Forms
         public double Value { get; }
         public GridUnitType GridUnitType { get; }
         public bool IsStar => GridUnitType == GridUnitType.Star;
-        public bool IsAuto => GridUnitType == GridUnitType.Auto;
-        public bool IsAbsolute => GridUnitType == GridUnitType.Absolute;
 
         public static readonly GridLength Auto = new GridLength(1, GridUnitType.Auto);
         public static readonly GridLength Star = new GridLength(1, GridUnitType.Star);

@@ -40,17 +40,6 @@ namespace Android.App
             return (NotificationManager)context.GetSystemService(Context.NotificationService);
         }
 
-        public IList<NotificationChannel> NotificationChannels
-        {
-            get
-            {
-                lock (_lock)
-                {
-                    return _channels.ToList();
-                }
-            }
-        }
-
         /// <summary>Creating a channel that exists again updates its name and description.</summary>
         public void CreateNotificationChannel(NotificationChannel channel)
         {

@@ -1,4 +1,4 @@
-// Stands in for Android.Content.PM: PackageManager, PackageInfo, ApplicationInfo and the manifest enums.
+// Stands in for Android.Content.PM: PackageManager, PackageInfo and ApplicationInfo.
 // The package facts come from AndroidManifest.xml beside the build output (AppContext.BaseDirectory).
 using System;
 using System.IO;
@@ -22,7 +22,6 @@ namespace Android.Content.PM
                 throw new NameNotFoundException(packageName);
             return new PackageInfo
             {
-                PackageName = manifest.PackageName,
                 VersionName = manifest.VersionName,
                 LongVersionCode = manifest.VersionCode,
                 ApplicationInfo = manifest.MakeApplicationInfo()
@@ -46,8 +45,6 @@ namespace Android.Content.PM
 
     public class PackageInfo : Java.Lang.Object
     {
-        public string PackageName { get; internal set; }
-
         public string VersionName { get; internal set; }
 
         [Obsolete("deprecated: use LongVersionCode")]
@@ -60,63 +57,11 @@ namespace Android.Content.PM
 
     public class ApplicationInfo : Java.Lang.Object
     {
-        public string PackageName { get; internal set; }
-
         /// <summary>The string resource id of android:label; 0 when the label is literal text.</summary>
         public int LabelRes { get; internal set; }
 
         /// <summary>The literal android:label; null when the label is a resource.</summary>
         public string NonLocalizedLabel { get; internal set; }
-    }
-
-    [Flags]
-    public enum ConfigChanges
-    {
-        Mcc = 0x0001,
-        Mnc = 0x0002,
-        Locale = 0x0004,
-        Touchscreen = 0x0008,
-        Keyboard = 0x0010,
-        KeyboardHidden = 0x0020,
-        Navigation = 0x0040,
-        Orientation = 0x0080,
-        ScreenLayout = 0x0100,
-        UiMode = 0x0200,
-        ScreenSize = 0x0400,
-        SmallestScreenSize = 0x0800,
-        Density = 0x1000,
-        LayoutDirection = 0x2000,
-        ColorMode = 0x4000,
-        FontWeightAdjustment = 0x10000000,
-        FontScale = 0x40000000
-    }
-
-    public enum ScreenOrientation
-    {
-        Unspecified = -1,
-        Landscape = 0,
-        Portrait = 1,
-        User = 2,
-        Behind = 3,
-        Sensor = 4,
-        Nosensor = 5,
-        SensorLandscape = 6,
-        SensorPortrait = 7,
-        ReverseLandscape = 8,
-        ReversePortrait = 9,
-        FullSensor = 10,
-        UserLandscape = 11,
-        UserPortrait = 12,
-        FullUser = 13,
-        Locked = 14
-    }
-
-    public enum LaunchMode
-    {
-        Multiple = 0,
-        SingleTop = 1,
-        SingleTask = 2,
-        SingleInstance = 3
     }
 
     /// <summary>
@@ -156,7 +101,6 @@ namespace Android.Content.PM
             var isResource = Label != null && Label.StartsWith("@");
             return new ApplicationInfo
             {
-                PackageName = PackageName,
                 LabelRes = isResource ? ResourceId(Label) : 0,
                 NonLocalizedLabel = isResource ? null : Label
             };

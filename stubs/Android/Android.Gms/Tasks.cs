@@ -10,10 +10,6 @@ namespace Android.Gms.Tasks
         }
 
         internal System.Threading.Tasks.Task<Java.Lang.Object> Work { get; }
-
-        public bool IsComplete => Work.IsCompleted;
-
-        public bool IsSuccessful => Work.IsCompletedSuccessfully;
     }
 }
 

@@ -255,6 +255,7 @@ namespace Xamarin.Forms.Platform.Android
             {
                 return $"No entry named {rest.Trim()} is shown";
             }
+            entry.Focus();
             entry.Text = text.Length > entry.MaxLength ? text.Substring(0, entry.MaxLength) : text;
             entry.SendCompleted();
             return null;

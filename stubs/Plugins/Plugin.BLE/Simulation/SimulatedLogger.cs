@@ -113,21 +113,13 @@ namespace Plugin.BLE.Simulation
         public string MacAddress { get; }
         public bool HasModem { get; }
         public bool HasUsbStick { get; }
-        public string Name => Locked(() => _name);
         public string Password => Locked(() => Encoding.UTF8.GetString(_password));
-        public string TimeZone => Locked(() => _timeZone);
-        public int UtcOffsetMinutes => Locked(() => _utcOffset);
         /// <summary>The stored Modem_Settings text (escaped fields).</summary>
         public string ModemSettings => Locked(() => _modemSettings);
-        /// <summary>The logger's clock (UTC), as set through the CurrentTime characteristic.</summary>
-        public DateTime Clock => Locked(() => ClockLocked());
         public int LastUploadMinutes => Locked(() => MinutesLocked());
         public bool IsConnected => Locked(() => _link != null);
-        public bool IsUnlocked => Locked(() => _unlocked);
         /// <summary>What a Configuration read returns now (%HC…).</summary>
         public string ConfigurationText => Locked(() => HeaderLocked());
-        /// <summary>What a CurrentConditions read returns now (CC…).</summary>
-        public string CurrentConditionsText => Locked(() => ConditionsLocked());
 
         internal int ConnectDelayMilliseconds { get; }
 

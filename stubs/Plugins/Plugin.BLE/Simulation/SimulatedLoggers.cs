@@ -63,7 +63,6 @@ namespace Plugin.BLE.Simulation
         private static string _loadedPath;
         private static string _loadedText;
         private static bool _fileBluetoothOn = true;
-        private static bool? _bluetoothOn;
 
         /// <summary>The loggers file in use: GARVEDOR_LOGGERS, else loggers.json beside the build output.</summary>
         public static string FilePath
@@ -88,7 +87,7 @@ namespace Plugin.BLE.Simulation
             }
         }
 
-        /// <summary>Bluetooth on or off: the file's "bluetoothOn" unless set here (until Reload).</summary>
+        /// <summary>Bluetooth on or off: the file's "bluetoothOn".</summary>
         public static bool IsBluetoothOn
         {
             get
@@ -96,14 +95,7 @@ namespace Plugin.BLE.Simulation
                 lock (_sync)
                 {
                     if (!_loaded) Load(false, false);
-                    return _bluetoothOn ?? _fileBluetoothOn;
-                }
-            }
-            set
-            {
-                lock (_sync)
-                {
-                    _bluetoothOn = value;
+                    return _fileBluetoothOn;
                 }
             }
         }
@@ -126,7 +118,6 @@ namespace Plugin.BLE.Simulation
             }
             lock (_sync)
             {
-                _bluetoothOn = null;
                 Load(true, true);
             }
         }
