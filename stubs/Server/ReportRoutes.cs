@@ -179,7 +179,7 @@ namespace GarveDor.Server
             {
                 ["DisplayName"] = s.Port + Dash + s.Description,
                 ["PortSensorKey"] = s.Port + "." + s.TypeId,
-                ["SensorDefaultUnitId"] = (s.NativeUnit ?? 0).ToString(J.Inv),
+                ["SensorDefaultUnitId"] = s.NativeUnit?.ToString(J.Inv) ?? s.Label, // a unit without an id is told by its name
                 ["NickName"] = s.NickName,
             })));
         }

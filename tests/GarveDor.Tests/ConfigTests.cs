@@ -22,7 +22,7 @@ namespace GarveDor.Tests
                 Assert.Contains("#5 Port E | Sensor: Wind Speed & Direction | Mast", screen);
                 Assert.Contains("#6 Port F | Sensor: Wind Direction", screen);
 
-                screen = phone.Do("tap Save", "refresh PullToRefresh");
+                screen = phone.Do("tap Save", "refresh EquipmentListView");
                 Assert.Matches(@"#\d East Ridge \| sn 30100045", screen);
                 var watchDog = Configuration(phone, "30100045")["WatchDog"];
                 Assert.Equal(30, (int)watchDog["Interval"]);
@@ -40,10 +40,11 @@ namespace GarveDor.Tests
             using (var phone = new Phone())
             {
                 phone.LogIn();
-                phone.Do("swipe EquipmentListView#8", "tap ic_settings", "pick SoilType Loam", "tap Save");
+                Assert.Contains("#4 Port D | Sensor: Soil Moisture | Soil Type: Loam", phone.Do("swipe EquipmentListView#8", "tap ic_settings", "tap Ports"));
+                Assert.Contains("#3 Port C | Sensor: Soil Moisture | Soil Type: Clay", phone.Do("swipe PortList#3", "tap Edit", "pick SoilType Clay", "tap tick.png"));
+                phone.Do("tap Save");
                 var soilTypes = Configuration(phone, "30100046")["WatchDog"]["SensorSoilTypes"];
-                Assert.Equal(new[] { "C", "D" }, soilTypes.Select(s => (string)s["Port"]));
-                Assert.All(soilTypes, s => Assert.Equal(2, (int)s["SoilTypeId"]));
+                Assert.Equal(new[] { "C:3", "D:2" }, soilTypes.Select(s => s["Port"] + ":" + s["SoilTypeId"]));
             }
         }
 

@@ -35,10 +35,14 @@ namespace GarveDor.Tests
                 phone.LogIn();
                 var screen = phone.Do("tap MenuButton", "tap Reports", "pick ReportPicker Multi-Sensor Report");
                 Assert.Contains($"Date Range: {DateTime.Now.AddDays(-6):yyyy MMM d} to {DateTime.Now:yyyy MMM d}", screen);
+                Assert.Contains("RunReport [Run Report] (disabled)", phone.Do("tap Run Report"));
 
                 phone.Do("tap Add Device", "pick DevicePicker North Field Station (30100045)", "tap Add Device", "pick DevicePicker South Orchard Station (30100046)");
                 screen = phone.Do("swipe DeviceList#1", "tap ic_settings.png", "tap B – Temperature", "tap C – Relative Humidity");
                 Assert.Contains("[ ] D – Rainfall (disabled)", screen);
+                Assert.Contains("[ ] A – PAR Light (disabled)", screen);
+                Assert.Contains("[ ] A – PAR Light\n", phone.Do("tap C – Relative Humidity"));
+                phone.Do("tap C – Relative Humidity");
                 screen = phone.Do("tap D – Rainfall", "tap tick", "swipe DeviceList#2", "tap ic_settings.png", "tap C – Soil Moisture", "tap tick");
                 Assert.Contains("#1 North Field Station | sn 30100045 | 2 sensors selected", screen);
                 Assert.Contains("#2 South Orchard Station | sn 30100046 | 1 sensors selected", screen);

@@ -3,7 +3,8 @@
 // order, named by its x:Name where it has one; list items numbered; an open alert with its buttons; the
 // notifications posted since. Commands (NAME is an x:Name or the shown text; LIST#N is item N of a list):
 // tap NAME | tap LIST#N [NAME] | swipe LIST#N | type NAME TEXT | pick NAME ITEM | toggle NAME | refresh NAME |
-// answer BUTTON | back | push TEXT | show | quit
+// drag PIN LAT,LON | answer BUTTON | back | push TEXT | show | quit. refresh pulls the nearest pull-to-refresh that
+// holds NAME; drag moves a draggable map pin, named by its label, to a new place.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -150,15 +151,44 @@ namespace Xamarin.Forms.Platform.Android
                 case "toggle":
                     return Toggle(rest);
                 case "refresh":
-                    if (!(Find(rest)?.Element is SfPullToRefresh pull))
+                    var held = Find(rest)?.Element;
+                    while (held != null && !(held is SfPullToRefresh))
+                    {
+                        held = held.Parent;
+                    }
+                    if (!(held is SfPullToRefresh pull))
                     {
                         return $"Nothing to refresh named {rest} is shown";
                     }
                     pull.SendRefreshing();
                     return null;
+                case "drag":
+                    return Drag(rest);
                 default:
-                    return $"Unknown command {verb}: tap, swipe, type, pick, toggle, refresh, answer, back, push, show, quit";
+                    return $"Unknown command {verb}: tap, swipe, type, pick, toggle, refresh, drag, answer, back, push, show, quit";
             }
+        }
+
+        // "LABEL LAT,LON": a finger drags the pin to the position (invariant culture).
+        string Drag(string rest)
+        {
+            var space = rest.LastIndexOf(' ');
+            if (!(Find(space < 0 ? rest : rest.Substring(0, space), t => t.Item is Pin)?.Item is Pin pin))
+            {
+                return $"No map pin {rest} is shown";
+            }
+            var parts = rest.Substring(space + 1).Split(',');
+            if (!pin.IsDraggable)
+            {
+                return $"The pin {pin.Label} can't be dragged";
+            }
+            if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)
+                || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double lon))
+            {
+                return $"{rest.Substring(space + 1)} is not a position LAT,LON";
+            }
+            pin.Position = new Position(lat, lon);
+            return null;
         }
 
         string Back(AlertRequest alert)
@@ -591,6 +621,7 @@ namespace Xamarin.Forms.Platform.Android
                     foreach (var pin in map.Pins)
                     {
                         lines.Add(indent + $"  pin {pin.Label}: {pin.Position.Latitude.ToString("F6", CultureInfo.InvariantCulture)}, {pin.Position.Longitude.ToString("F6", CultureInfo.InvariantCulture)}");
+                        _targets.Add(new Target { Text = pin.Label, Element = map, Item = pin });
                     }
                     return;
                 case SfNavigationDrawer drawer:
@@ -672,6 +703,7 @@ namespace Xamarin.Forms.Platform.Android
         void WalkList(SfListView list, List<string> lines, string indent)
         {
             lines.Add(indent + (list.StyleId ?? "list") + ":");
+            _targets.Add(new Target { Name = list.StyleId, Element = list });
             int number = 0;
             foreach (var row in list.Rows.ToList())
             {

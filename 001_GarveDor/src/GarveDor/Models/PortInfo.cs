@@ -20,6 +20,7 @@ namespace GarveDor.Models
         private string _sensorName;
         private string _nickname;
         private string _soilTypeName;
+        private bool _showSoilType;
 
         public PortInfo()
         {
@@ -36,7 +37,6 @@ namespace GarveDor.Models
         public bool IsAlertable { get; set; }
         public bool DisableNickname { get; set; }
         public bool HasDirtyAlertSensor { get; set; }
-        public bool ShowSoilType { get; set; }
         public int SoilTypeId { get; set; }
         public int? SmecIncrement { get; set; }
         public ObservableCollection<SensorInfo> Sensors { get; } = new ObservableCollection<SensorInfo>();
@@ -51,6 +51,12 @@ namespace GarveDor.Models
         {
             get => _nickname;
             set => Set(ref _nickname, value);
+        }
+
+        public bool ShowSoilType
+        {
+            get => _showSoilType;
+            set => Set(ref _showSoilType, value);
         }
 
         public string SoilTypeName
