@@ -245,7 +245,7 @@ namespace Xamarin.Forms.Platform.Android
             var target = Find(name, t => t.Tap != null);
             if (target == null)
             {
-                return $"Nothing to tap named {name} is shown";
+                return Find(name)?.Element is VisualElement v && !v.IsEnabled ? $"{name} is disabled" : $"Nothing to tap named {name} is shown";
             }
             target.Tap();
             return null;
