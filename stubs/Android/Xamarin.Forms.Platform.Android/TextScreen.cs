@@ -177,11 +177,11 @@ namespace Xamarin.Forms.Platform.Android
             {
                 return $"No map pin {rest} is shown";
             }
-            var parts = rest.Substring(space + 1).Split(',');
             if (!pin.IsDraggable)
             {
                 return $"The pin {pin.Label} can't be dragged";
             }
+            var parts = rest.Substring(space + 1).Split(',');
             if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)
                 || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double lon))
             {
