@@ -90,7 +90,7 @@ namespace GarveDor.Tests
                 Assert.Contains("#7 Unknown characteristic | c0665296-032c-4475-8807-ec4aa6f995a1 | Read | Write | Value: internet.example;user;pass", screen);
                 Assert.Contains("#8 Unknown characteristic | 6ecdf313-5ebe-401b-a729-44ac9d457e5c | Read | Value: D4:3A:2C:30:00:45", screen);
 
-                Assert.Contains("Hex: [613b623b63]", phone.Do("tap BtCharacteristics#7", "type Text a;b;c"));
+                Assert.Contains("Hex: [613b623b63]", phone.Do("tap BtCharacteristics#7", "type Text a;b;c", "tap Hex"));
                 screen = phone.Do("tap Write", "back", "tap BtServices#3");
                 Assert.Contains("| Read | Write | Value: a;b;c", screen);
                 Assert.Equal("a;b;c", Phone.Logger("30100045").ModemSettings);

@@ -99,7 +99,8 @@ namespace GarveDor.Tests
                 phone.Do("answer OK", "tap close.png");
                 var navigation = Application.Current.MainPage.Navigation;
                 var device = (BluetoothDevice)typeof(BluetoothPickerPage).GetField("_connectedDevice", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(navigation.NavigationStack[0]);
-                navigation.PushModalAsync(new BluetoothCmdModalPage(ref device));
+                var console = new BluetoothCmdModalPage(ref device);
+                navigation.PushModalAsync(console);
                 Assert.Contains("Serial: 30100045 | Clock: ", phone.Do("type Cmd status", "tap ic_play"));
 
                 phone.Do("type Cmd stream", "tap ic_pause");
@@ -114,6 +115,8 @@ namespace GarveDor.Tests
                 phone.Do("tap ic_copy.png");
                 Assert.Contains(Clipboard.GetTextAsync().Result.Split('\n')[0], resumed);
                 Assert.DoesNotContain("Streaming readings", phone.Do("tap ic_trash.png"));
+                Assert.StartsWith("== BluetoothConfigPage", phone.Do("back"));
+                Assert.False(((GarveDor.ViewModels.BluetoothCmdViewModel)console.BindingContext).Playing);   // the back button stops the output too
             }
         }
 

@@ -91,7 +91,13 @@ namespace GarveDor.Tests
             using (var phone = new Phone(position: "41.5,-88.1"))
             {
                 phone.LogIn();
-                var screen = phone.Do("swipe EquipmentListView#3", "tap ic_settings", "tap Locate", "tap Move device to my location");
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");   // a phone that writes 41,5
+                var screen = phone.Do("swipe EquipmentListView#3", "tap ic_settings", "tap Locate");
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+                Assert.Contains("pin My location: 41.500000, -88.100000", screen);
+                Assert.Contains("pin WatchDog Pup Repeater 3340: 41.737000, -88.232100", screen);
+                screen = phone.Do("tap Move device to my location");
                 Assert.Contains("pin My location: 41.500000, -88.100000", screen);
                 screen = phone.Do("tap tick");
                 Assert.Contains("Latitude: 41.500000\nLongitude: -88.100000\nAltitude: ", screen);

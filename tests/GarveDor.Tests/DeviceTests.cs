@@ -21,6 +21,10 @@ namespace GarveDor.Tests
                 Assert.Contains("[alert] Reset Battery: Battery level reset", screen);
                 Assert.Contains("Battery: 100%", screen);
                 Assert.Equal(100, (int)phone.Store.DeviceBySerial("31000123")["BatteryLevel1"]);
+
+                phone.Store.DeviceBySerial("15000234")["LastUploadTime"] = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 400 * 60;
+                Assert.Contains("#1 Main Retriever | sn 15000234 | (battery5.png) | (battery5.png) | (signal4.png) | (NotOK.png)",
+                    phone.Do("answer OK", "back", "swipe EquipmentListView#1", "tap ic_details", "back"));
             }
         }
 

@@ -57,6 +57,12 @@ namespace GarveDor.Tests
                 screen = phone.Do("back", "swipe DeviceList#1", "tap Delete", "tap Run Report");
                 Assert.DoesNotContain("North Field Station", screen);
                 Assert.Contains("LineSeries South Orchard Station – Row 4 VWC: ", screen);
+
+                // With % taken by the other device, unticking °F frees its place again.
+                screen = phone.Do("back", "tap Add Device", "pick DevicePicker North Field Station (30100045)", "swipe DeviceList#2", "tap ic_settings.png",
+                    "tap C – Relative Humidity", "tap B – Temperature");
+                Assert.Contains("[ ] D – Rainfall (disabled)", screen);
+                Assert.Contains("[ ] D – Rainfall\n", phone.Do("tap B – Temperature"));
             }
         }
     }

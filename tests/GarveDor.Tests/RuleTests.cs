@@ -51,6 +51,8 @@ namespace GarveDor.Tests
             Assert.Equal("18.5", celsius);
             Assert.True(UnitConversion.Convert("1.5", 12, 13, out var millimetres));
             Assert.Equal("38.1", millimetres);
+            Assert.True(UnitConversion.Convert("1", 33, 25, out var kilometresPerHour));
+            Assert.Equal("4", kilometresPerHour);
             Assert.False(UnitConversion.Convert("65.3", 1, 13, out var unchanged));
             Assert.Equal("65.3", unchanged);
             Assert.False(UnitConversion.Convert("--", 1, 2, out unchanged));

@@ -57,6 +57,8 @@ namespace GarveDor.Tests
                 Assert.Contains("[alert] Login: This is an invalid user name.", phone.LogIn("grower"));
                 Assert.Contains("[alert] Login: Invalid login", phone.Do("answer OK", "type Email grower@example.com", "type Password wrong", "tap Login"));
                 Assert.StartsWith("== LoginPage", phone.Do("answer OK"));
+                Assert.False(System.Threading.Tasks.Task.Run(() => new GarveDor.Services.ApiServices().LoginAsync("grower", "grow123")).Result.Success);
+                Assert.False(System.Threading.Tasks.Task.Run(() => new GarveDor.Services.ApiServices().LoginAsync("grower@example.com", "wrong")).Result.Success);
             }
         }
 

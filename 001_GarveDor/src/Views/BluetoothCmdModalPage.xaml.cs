@@ -18,6 +18,7 @@ namespace GarveDor.Views {
         private BluetoothCmdViewModel _viewModel;
         private BluetoothDevice _device;
         private IAdapter _adapter;
+        private Timer _noticeTimer;
         public BluetoothCmdModalPage(ref BluetoothDevice device) {
             InitializeComponent();
             _device = device;
@@ -62,11 +63,15 @@ namespace GarveDor.Views {
         async void Handle_Copy(object sender, EventArgs e) {
             await Clipboard.SetTextAsync(_viewModel.CmdOutput);
             NoticeToast.ShowAtTouchPoint();
-            var t = new Timer(o => {
+            _noticeTimer = new Timer(o => {
                 Device.BeginInvokeOnMainThread(() => {
                     NoticeToast.IsOpen = false;
                 });
             }, null, TimeSpan.FromSeconds(3), TimeSpan.FromMilliseconds(-1));
+        }
+        protected override bool OnBackButtonPressed() {
+            Handle_Close(this, EventArgs.Empty);
+            return true;
         }
         void Handle_Clear(object sender, EventArgs e) {
             _viewModel.Clear();

@@ -12,6 +12,7 @@ namespace GarveDor.Views
 	public partial class DLIReportPickerPage : ContentPage
 	{
 		private DLIReportPickerViewModel _viewModel;
+		private bool _safeAreaApplied;
 
 		public DLIReportPickerPage()
 		{
@@ -26,7 +27,11 @@ namespace GarveDor.Views
 
 			// Adust position to account for iPhone XE bar
 			var p = this.On<iOS>().SafeAreaInsets();
-			Header.HeightRequest += p.Top;
+			if (!_safeAreaApplied)
+			{
+				Header.HeightRequest += p.Top;
+				_safeAreaApplied = true;
+			}
 
 			// Set the DateRange button text
 			DateRange.Text = "Date Range: " + _viewModel.StartDate.ToString("yyyy MMM d") + " to " + _viewModel.EndDate.ToString("yyyy MMM d");

@@ -231,6 +231,9 @@ namespace GarveDor.Views
 
         private void Handle_SetUploadInterval(object sender, SelectionChangedEventArgs e)
         {
+            if (UploadInterval.SelectedValue == null)
+                return;
+
             var selected = UploadInterval.SelectedValue.ToString();
             if (selected != _viewModel.Configuration.Retriever.UploadInterval)
             {
@@ -267,6 +270,9 @@ namespace GarveDor.Views
 
         private void Handle_TimeZone(object sender, SelectionChangedEventArgs e)
         {
+            if (TimeZone.SelectedItem == null)
+                return;
+
             var zone = (TimeZoneInfo)TimeZone.SelectedItem;
             if (zone.Id != _viewModel.Configuration.Retriever.TimeZone)
             {

@@ -139,8 +139,7 @@ namespace GarveDor.Views
                         {
                             sensor = _sensorInfo.FirstOrDefault(s => s.DisplayName == checkBox.Text);
 
-                            if (sensor.SensorDefaultUnitId == sensorUnit ||
-                                _lockedSensorUnits.Contains(sensor.SensorDefaultUnitId))
+                            if (sensor.SensorDefaultUnitId == sensorUnit)
                                 return;
                         }
                     }

@@ -457,6 +457,8 @@ namespace Xamarin.Forms.Platform.Android
                     return sfButton.SendClicked;
                 case SfCheckBox checkBox:
                     return () => checkBox.IsChecked = !(checkBox.IsChecked ?? false);
+                case Entry entry:
+                    return () => entry.Focus();
             }
             if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
             {

@@ -32,6 +32,7 @@ namespace Plugin.BLE.Abstractions.Contracts
 
     public interface IDevice
     {
+        Guid Id { get; }
         string Name { get; }
 
         Task<IService> GetServiceAsync(Guid id, CancellationToken cancellationToken = default);

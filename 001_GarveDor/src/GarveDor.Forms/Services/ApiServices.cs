@@ -37,7 +37,6 @@ namespace GarveDor.Services
             if (userSplit.Length > 1) // New format
             {
                 host = userSplit[0];
-                Settings.Host = host;
                 userName = userSplit[1];
             }
             try
@@ -58,7 +57,7 @@ namespace GarveDor.Services
         {
             // Validate user name and separate out host and user name
             if (!ParseUserName(userName))
-                return new TaskResponse { Success = true, Message = "This is an invalid user name." };
+                return new TaskResponse { Success = false, Message = "This is an invalid user name." };
 
             // Create a proper post to the token path
             var body = new List<KeyValuePair<string, string>>
@@ -106,7 +105,7 @@ namespace GarveDor.Services
                     // Otherwise success.
                     return new TaskResponse { Success = true };
                 }
-                return new TaskResponse { Success = true, Message = "Invalid login" };
+                return new TaskResponse { Success = false, Message = "Invalid login" };
             }
             catch (Exception e)
             {

@@ -18,6 +18,7 @@ namespace GarveDor.Views
     public partial class BluetoothPickerPage : ContentPage
     {
         BluetoothPickerViewModel _viewModel;
+        bool _safeAreaApplied;
 
         SfPopupLayout _popupLayout;
         Syncfusion.XForms.Buttons.SfButton _cancelButton;
@@ -77,7 +78,11 @@ namespace GarveDor.Views
             base.OnAppearing();
 
             var safe = On<iOS>().SafeAreaInsets();
-            Header.HeightRequest += safe.Top;
+            if (!_safeAreaApplied)
+            {
+                Header.HeightRequest += safe.Top;
+                _safeAreaApplied = true;
+            }
 
             _pushingPage = false;
         }

@@ -74,6 +74,10 @@ namespace GarveDor.Models
             {
                 return new OperationResult { Status = OperationResult.OperationStatusType.Error };
             }
+            if (model.Length < 4)
+            {
+                return new OperationResult { Status = OperationResult.OperationStatusType.Error };
+            }
             int nports = 0;
             try
             {
@@ -347,7 +351,7 @@ namespace GarveDor.Models
                     for (int s = 0; s < nSensors; s++)
                     {
                         sensorType = psensors[s].SensorType_ID ?? 0;
-                        if (sensorType == 0)
+                        if (sensorType == 0 || !ss.Map.ContainsKey(sensorType))
                         {
                             return null;
                         }

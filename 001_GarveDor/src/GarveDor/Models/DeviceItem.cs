@@ -66,7 +66,7 @@ namespace GarveDor.Models
         public long? LastUploadTime
         {
             get => _lastUploadTime;
-            set => Set(ref _lastUploadTime, value);
+            set => Set(ref _lastUploadTime, value, nameof(LastUploadTime), nameof(LastUploadTimeDisplay), nameof(SetupImage), nameof(UploadStatusImage), nameof(UploadStatusColor));
         }
 
         public string BatteryLevel1Display

@@ -164,7 +164,7 @@ namespace GarveDor.ViewModels
             return BluetoothOpResult.OK;
         }
 
-        protected async void AddSubscription(IService service, Guid guid, Action<byte[]> callback)
+        protected async Task AddSubscription(IService service, Guid guid, Action<byte[]> callback)
         {
             try
             {
@@ -178,7 +178,8 @@ namespace GarveDor.ViewModels
             }
             catch
             {
-                return;
+                _subscriptions.Remove(guid);
+                throw;   // the caller learns that no updates will come
             }
         }
 

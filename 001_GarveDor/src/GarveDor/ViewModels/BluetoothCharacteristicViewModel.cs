@@ -41,12 +41,12 @@ namespace GarveDor.ViewModels
                         Value = charact.Properties.HasFlag(CharacteristicPropertyType.Read) ? await charact.ReadAsync() : charact.Value,
                         CanWrite = charact.CanWrite
                     };
+                    Characteristics.Add(c);   // first, so that Unsubscribe detaches its handler even if the updates fail
                     if (c.CanSubscribe)
                     {
                         charact.ValueUpdated += HandleValueUpdated;
                         await charact.StartUpdatesAsync();
                     }
-                    Characteristics.Add(c);
                 }
                 return true;
             }

@@ -104,6 +104,7 @@ namespace GarveDor.ViewModels
                     _DebugOutputCharacteristic = null;
                 }
             }
+            _LastCommand = null;   // the command has to be sent again to get its output
             Pause();
         }
 

@@ -17,6 +17,7 @@ namespace GarveDor.Views
         BluetoothDevice _device;
         DateTime _startTime;
         Timer _progressTimer;
+        bool _safeAreaApplied;
 
         public BluetoothSaveUsbPage(ref BluetoothDevice device)
         {
@@ -30,7 +31,11 @@ namespace GarveDor.Views
             base.OnAppearing();
 
             var safeInsets = On<iOS>().SafeAreaInsets();
-            Header.HeightRequest += safeInsets.Top;
+            if (!_safeAreaApplied)
+            {
+                Header.HeightRequest += safeInsets.Top;
+                _safeAreaApplied = true;
+            }
         }
 
         protected override void OnDisappearing()

@@ -6,6 +6,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.PlatformConfiguration;
 using Page = Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page;
+using ItemTappedEventArgs = Syncfusion.ListView.XForms.ItemTappedEventArgs;
 using Xamarin.Forms.Xaml;
 
 namespace GarveDor.Views {

@@ -17,6 +17,7 @@ namespace GarveDor.Views
     {
         BluetoothWifiSettingsViewModel _viewModel;
         BluetoothDevice _device;
+        System.Threading.Timer _noticeTimer;
 
         public BluetoothWifiSettingsModalPage(ref BluetoothDevice device)
         {
@@ -94,7 +95,7 @@ namespace GarveDor.Views
             NoticeToast.ShowAtTouchPoint();
 
             // Hide the notice after three seconds.
-            new System.Threading.Timer((o) => {
+            _noticeTimer = new System.Threading.Timer((o) => {
                 Device.BeginInvokeOnMainThread(() => {
                     NoticeToast.IsOpen = false;
                     });

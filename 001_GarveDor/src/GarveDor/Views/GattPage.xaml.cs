@@ -53,7 +53,7 @@ namespace GarveDor.Views
                 return true;
             }
 
-            public void Execute(object parameter)
+            public async void Execute(object parameter)
             {
                 var inputString = _thisPage._hexInput.Text;
                 if (inputString.Length == 0)
@@ -68,7 +68,15 @@ namespace GarveDor.Views
                 var dataToWrite = Enumerable.Range(0, inputString.Length).Where(x => x % 2 == 0)
                     .Select(x => Convert.ToByte(inputString.Substring(x, 2), 16))
                     .ToArray();
-                _thisPage._currentCharacteristic.Characteristic.WriteAsync(dataToWrite);
+                try
+                {
+                    if (await _thisPage._currentCharacteristic.Characteristic.WriteAsync(dataToWrite))
+                        return;
+                }
+                catch
+                {
+                }
+                await _thisPage.DisplayAlert("Error", "Not Connected", "OK");
             }
         }
 
@@ -101,7 +109,9 @@ namespace GarveDor.Views
 
         private void _hexInput_Focused(object sender, FocusEventArgs e)
         {
+            _txInput.TextChanged -= _txInput_TextChanged;   // the hex entry keeps the bytes of the text
             _txInput.Text = "";
+            _txInput.TextChanged += _txInput_TextChanged;
         }
 
         private void _hexInput_TextChanged(object sender, TextChangedEventArgs e)
@@ -123,9 +133,9 @@ namespace GarveDor.Views
         private void _txInput_TextChanged(object sender, TextChangedEventArgs e)
         {
             var str = new StringBuilder();
-            foreach (var ch in _txInput.Text)
+            foreach (var ch in Encoding.UTF8.GetBytes(_txInput.Text))
             {
-                str.AppendFormat("{0:x2}", (short) ch);
+                str.AppendFormat("{0:x2}", ch);
             }
 
             _hexInput.Text = str.ToString();

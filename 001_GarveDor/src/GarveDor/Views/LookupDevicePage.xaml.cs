@@ -15,6 +15,7 @@ namespace GarveDor.Views
         #region Private Member Variables---
         ApiServices _apiServices;
         DeviceInfoModel _viewModel;
+        bool _safeAreaApplied;
         #endregion
 
         #region Public and Protected Member Variables ---
@@ -38,7 +39,11 @@ namespace GarveDor.Views
             base.OnAppearing();
 
             var safeInsets = On<iOS>().SafeAreaInsets();
-            Header.HeightRequest = Header.HeightRequest + safeInsets.Top;
+            if (!_safeAreaApplied)
+            {
+                Header.HeightRequest = Header.HeightRequest + safeInsets.Top;
+                _safeAreaApplied = true;
+            }
         }
 
         #endregion

@@ -283,7 +283,7 @@ namespace GarveDor.Views
             // check for valid Soil Type if required
             var modelData = await ModelInfo.Instance;
             var modelMap = modelData.Map;
-            if (!modelMap.ContainsKey(_viewModel.Configuration.CustomerEquipment.CfgModel.ID))
+            if (_viewModel.Configuration.CustomerEquipment.CfgModel == null || !modelMap.ContainsKey(_viewModel.Configuration.CustomerEquipment.CfgModel.ID))
             {
                 await DisplayAlert("Network Error", "There is a network problem preventing these changes being saved", "OK");
                 return;
@@ -450,6 +450,7 @@ namespace GarveDor.Views
 
         private void Handle_TimeZone(object sender, Syncfusion.XForms.ComboBox.SelectionChangedEventArgs e)
         {
+            if (TimeZone.SelectedItem == null) return;
             Models.TimeZoneInfo zone = (Models.TimeZoneInfo)TimeZone.SelectedItem;
             if (zone.Id != _viewModel.Configuration.WatchDog.TimeZone)
             {

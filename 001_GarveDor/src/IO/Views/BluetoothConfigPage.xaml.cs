@@ -50,7 +50,7 @@ namespace GarveDor.Views
             if(_viewModel.IsStandalone)
             {
                 UploadInterval.DataSource = loggingInterval;
-                UploadInterval.SelectedItem = _viewModel.Configuration.Pup.UploadInterval;
+                UploadInterval.SelectedItem = _viewModel.Configuration.Pup.UploadInterval.ToString();
 
                 List<TimeZoneInfo> timeZones = Settings.TimeZoneInfo;
                 if(timeZones == null || timeZones.Count == 0 || !timeZones[0].BaseUtcOffsetMins.HasValue)
@@ -83,7 +83,7 @@ namespace GarveDor.Views
             }
 
             LoggingInterval.DataSource = loggingInterval;
-            LoggingInterval.SelectedItem = _viewModel.Configuration.Pup.ReportingInterval;
+            LoggingInterval.SelectedItem = _viewModel.Configuration.Pup.ReportingInterval.ToString();
 
             if(_viewModel.IsPup)
             {
@@ -103,14 +103,14 @@ namespace GarveDor.Views
 
         private void Handle_SetUploadInterval(object sender, Syncfusion.XForms.ComboBox.SelectionChangedEventArgs e)
         {
-            if (!int.TryParse(UploadInterval.SelectedValue.ToString(), out int val)) return;
+            if (!int.TryParse(UploadInterval.SelectedValue?.ToString(), out int val)) return;
             if (val == _viewModel.Configuration.Pup.UploadInterval) return;
             _viewModel.Configuration.Pup.UploadInterval = val;
         }
 
         private void Handle_SetLoggingInterval(object sender, Syncfusion.XForms.ComboBox.SelectionChangedEventArgs e)
         {
-            if (!int.TryParse(LoggingInterval.SelectedValue.ToString(), out int val)) return;
+            if (!int.TryParse(LoggingInterval.SelectedValue?.ToString(), out int val)) return;
             if (val == _viewModel.Configuration.Pup.ReportingInterval) return;
             _viewModel.Configuration.Pup.ReportingInterval = val;
         }
@@ -124,6 +124,7 @@ namespace GarveDor.Views
 
         private void Handle_SetTimeZone(object sender, Syncfusion.XForms.ComboBox.SelectionChangedEventArgs e)
         {
+            if (TimeZone.SelectedItem == null) return;
             TimeZoneInfo item = (TimeZoneInfo)TimeZone.SelectedItem;
             _viewModel.Configuration.Pup.TimeZone = item.Handle;
         }

@@ -41,9 +41,9 @@ namespace GarveDor.Helpers
                 {
                     return await _command();
                 }
-                if (!response.Success)
+                if (response.Message != "Invalid login")
                 {
-                    return false;   // The server could not be reached.
+                    return false;   // The server could not be reached, or the user's information could not be read.
                 }
             }
             await LoginAsync();
@@ -57,7 +57,8 @@ namespace GarveDor.Helpers
         {
             if (_login == null || !Application.Current.MainPage.Navigation.ModalStack.Contains(_loginPage))
             {
-                var login = _login = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                // A login page closed without a login leaves its commands waiting for the next one.
+                var login = _login = _login ?? new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 _loginPage = new LoginPage(_allowBluetooth);
                 _loginPage.LoggedIn += (sender, e) =>
                 {

@@ -29,7 +29,7 @@ namespace GarveDor.Helpers
             bool converted = false;  
             convertedValue = value;
 
-            if ((value == null) || (defaultUnitId == targeUnitId) || !decimal.TryParse(value, out var val))
+            if ((value == null) || (defaultUnitId == targeUnitId) || !decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var val))
             {
                 return false;
             }
@@ -362,11 +362,11 @@ namespace GarveDor.Helpers
             }
             public static decimal KphToKn(decimal kilometersPerHour)
             {
-                return MphToKn(KphToMph(kilometersPerHour));
+                return MphToKn(kilometersPerHour / 1.6093m);
             }
             public static decimal KphToMps(decimal kilometersPerHour)
             {
-                return MphToMps(KphToMph(kilometersPerHour));
+                return MphToMps(kilometersPerHour / 1.6093m);
             }
             public static decimal KnToMph(decimal knots)
             {
@@ -374,11 +374,11 @@ namespace GarveDor.Helpers
             }
             public static decimal KnToKph(decimal knots)
             {
-                return MphToKph(KnToMph(knots));
+                return MphToKph(knots / 0.868976m);
             }
             public static decimal KnToMps(decimal knots)
             {
-                return MphToMps(KnToMph(knots));
+                return MphToMps(knots / 0.868976m);
             }
             public static decimal MpsToMph(decimal metersPerSecond)
             {
@@ -386,11 +386,11 @@ namespace GarveDor.Helpers
             }
             public static decimal MpsToKph(decimal metersPerSecond)
             {
-                return MphToKph(MpsToMph(metersPerSecond));
+                return MphToKph(metersPerSecond / 0.44704m);
             }
             public static decimal MpsToKn(decimal metersPerSecond)
             {
-                return MphToKn(MpsToMph(metersPerSecond));
+                return MphToKn(metersPerSecond / 0.44704m);
             }
         }
         #endregion

@@ -219,7 +219,7 @@ namespace GarveDor.ViewModels
                     if (chr.Uuid == _uuids.Modem_Settings_UUID.ToString ())
                     {
                         byte[] settingsData = await ReadCharacteristicAsync (deviceSettingsService, _uuids.Modem_Settings_UUID);
-                        string settingsString = Encoding.UTF8.GetString (settingsData, 0, settingsData.Length);
+                        string settingsString = settingsData == null ? null : Encoding.UTF8.GetString (settingsData, 0, settingsData.Length);
                         if (settingsData != null && settingsString != "-----;-----;-----")
                         {
 

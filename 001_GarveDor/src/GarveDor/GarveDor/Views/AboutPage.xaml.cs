@@ -10,6 +10,7 @@ namespace GarveDor.Views
     public partial class AboutPage : ContentPage
     {
         AppInfo _viewModel;
+        bool _safeAreaApplied;
 
         public AboutPage()
         {
@@ -26,7 +27,11 @@ namespace GarveDor.Views
         {
             base.OnAppearing();
             var insets = this.On<Xamarin.Forms.PlatformConfiguration.iOS>().SafeAreaInsets();
-            Header.HeightRequest += insets.Top;
+            if (!_safeAreaApplied)
+            {
+                Header.HeightRequest += insets.Top;
+                _safeAreaApplied = true;
+            }
         }
     }
 }

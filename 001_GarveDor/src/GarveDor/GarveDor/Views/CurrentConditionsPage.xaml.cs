@@ -15,6 +15,7 @@ namespace GarveDor.Views
     public partial class CurrentConditionsPage : ContentPage
     {
         CurrentConditionsViewModel _viewModel;
+        bool _safeAreaApplied;
         SensorDataItem _tappedSensor;
         string _serialNumber;
 
@@ -40,7 +41,11 @@ namespace GarveDor.Views
 
             // Readjust header height.
             var safeInsets = On<Xamarin.Forms.PlatformConfiguration.iOS>().SafeAreaInsets();
-            Header.HeightRequest += safeInsets.Top;
+            if (!_safeAreaApplied)
+            {
+                Header.HeightRequest += safeInsets.Top;
+                _safeAreaApplied = true;
+            }
 
             RefreshCurrentConditions();
             CustomerName.Text = Settings.CustomerName;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Timers;
 using GarveDor.Helpers;
 using GarveDor.Models;
@@ -21,6 +22,7 @@ namespace GarveDor.Views
         private GeoLocation _location;
         private Position _myLocation;
         private Timer _locateTimer;
+        private bool _locatorStopped;
 
         #endregion
 
@@ -32,8 +34,8 @@ namespace GarveDor.Views
 
             _location = location;
 
-            if (!double.TryParse(location.Latitude.Replace(',', '.'), out double lat) ||
-                !double.TryParse(location.Longitude.Replace(',', '.'), out double lng) ||
+            if (!double.TryParse(location.Latitude.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double lat) ||
+                !double.TryParse(location.Longitude.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double lng) ||
                 (Math.Abs(lat) < 0.000001 && Math.Abs(lng) < 0.000001))
             {
                 lat = 41.739447;
@@ -65,6 +67,7 @@ namespace GarveDor.Views
         {
             base.OnAppearing();
 
+            _locatorStopped = false;
             StartLocator();
         }
 
@@ -83,14 +86,14 @@ namespace GarveDor.Views
         {
             if (_locateTimer != null)
             {
-                _locateTimer.Stop();
+                _locateTimer.Dispose();
             }
 
             GeoLocation gps = await Utility.GetLocationAsync();
 
             if (gps.Latitude != null &&
-                double.TryParse(gps.Latitude.Replace(',', '.'), out double lat) &&
-                double.TryParse(gps.Longitude.Replace(',', '.'), out double lng))
+                double.TryParse(gps.Latitude.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double lat) &&
+                double.TryParse(gps.Longitude.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double lng))
             {
                 _myLocation = new Position(lat, lng);
 
@@ -125,6 +128,10 @@ namespace GarveDor.Views
                 LocateButton.Text = "Finding location...";
             }
 
+            if (_locatorStopped)
+            {
+                return;   // The page closed while the location was read.
+            }
             _locateTimer = new Timer(Constants.LocateTimerInterval);
             _locateTimer.Elapsed += _locateTimer_Elapsed;
             _locateTimer.Start();
@@ -132,6 +139,7 @@ namespace GarveDor.Views
 
         private void StopLocator()
         {
+            _locatorStopped = true;
             if (_locateTimer != null)
             {
                 _locateTimer.Stop();
@@ -142,7 +150,7 @@ namespace GarveDor.Views
         {
             _locateTimer.Stop();
 
-            StartLocator();
+            Device.BeginInvokeOnMainThread(StartLocator);
         }
         #endregion
 

@@ -37,7 +37,7 @@ namespace GarveDor.ViewModels
                 if (!await WriteToCharacteristicAsync(_service, _uuids.Command_Characteristic_UUID, writeBytes))
                     return BluetoothOpResult.Disconnected;
 
-                AddSubscription(_service, _uuids.Command_Characteristic_UUID, UpdateSaveData);
+                await AddSubscription(_service, _uuids.Command_Characteristic_UUID, UpdateSaveData);
             }
             catch
             {

@@ -34,6 +34,7 @@ namespace GarveDor.Views
 
             private void Bindable_SelectionChanged(object sender, Syncfusion.XForms.ComboBox.SelectionChangedEventArgs e)
             {
+                if (_comboBox.SelectedItem == null) return;
                 Unit selectedItem = (Unit)_comboBox.SelectedItem;
                 UnitGroup.NewSelectedId = selectedItem.Id;
 
@@ -47,6 +48,7 @@ namespace GarveDor.Views
 
         List<Preference> _prefs;
         readonly BluetoothSettingsViewModel _viewModel;
+        bool _safeAreaApplied;
 
         public BluetoothSettingsPage()
         {
@@ -71,6 +73,7 @@ namespace GarveDor.Views
                 Label label = new Label { Text = "Unit Preferences", FontAttributes = FontAttributes.Bold,
                     TextColor = color
                 };
+                UnitPrefs.Children.Clear();
                 UnitPrefs.Children.Add(label);
                 foreach (var unitGroup in _viewModel.UnitGroups)
                 {
@@ -131,7 +134,11 @@ namespace GarveDor.Views
         {
             base.OnAppearing();
             Thickness safeArea = iOSSpecific.Page.SafeAreaInsets(On<iOS>());
-            Header.HeightRequest += safeArea.Top;
+            if (!_safeAreaApplied)
+            {
+                Header.HeightRequest += safeArea.Top;
+                _safeAreaApplied = true;
+            }
             BusyIndicator.IsBusy = true;
             BusyIndicator.IsVisible = true;
             new CommandWithAuth(Content, _viewModel.LoadData, false).ExecuteNoAuthAsync();

@@ -90,6 +90,7 @@ namespace GarveDor.Models
 
         private void Handle_Disconnect(object sender, DeviceEventArgs e)
         {
+            if (e.Device.Id != Device.Id) return;
             this.IsConnected = false;
             CrossBluetoothLE.Current.Adapter.DeviceDisconnected -= Handle_Disconnect;
         }

@@ -10,6 +10,7 @@ namespace GarveDor.Views
     public partial class HelpPage : ContentPage
     {
         List<ImageDefinition> ImageGlossary;
+        bool _safeAreaApplied;
         
         public HelpPage()
         {
@@ -46,7 +47,11 @@ namespace GarveDor.Views
         {
             base.OnAppearing();
             Thickness safeInsets = On<Xamarin.Forms.PlatformConfiguration.iOS>().SafeAreaInsets();
-            Header.HeightRequest += safeInsets.Top;
+            if (!_safeAreaApplied)
+            {
+                Header.HeightRequest += safeInsets.Top;
+                _safeAreaApplied = true;
+            }
         }
 
     }

@@ -15,6 +15,7 @@ namespace GarveDor.Views
         List<Models.UnitGroup.Preference> _prefs;
         public bool _themeChanged { get; set; }
         readonly ViewModels.SettingsViewModel _viewModel;
+        bool _safeAreaApplied;
         public SettingsPage()
         {
             InitializeComponent();
@@ -162,7 +163,11 @@ namespace GarveDor.Views
         {
             base.OnAppearing();
             var safeAreaInsets = Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SafeAreaInsets(On<Xamarin.Forms.PlatformConfiguration.iOS>());
-            Header.HeightRequest += safeAreaInsets.Top;
+            if (!_safeAreaApplied)
+            {
+                Header.HeightRequest += safeAreaInsets.Top;
+                _safeAreaApplied = true;
+            }
             CustomerName.Text = Helpers.Settings.CustomerName;
             this.BusyIndicator.IsBusy = true;
             this.BusyIndicator.IsVisible = true;
@@ -238,7 +243,8 @@ namespace GarveDor.Views
                     {
                         resources.Remove(lightTheme);
                     }
-                    resources.Add(new ThemeResources.DarkTheme());
+                    if (!resources.OfType<ThemeResources.DarkTheme>().Any())
+                        resources.Add(new ThemeResources.DarkTheme());
                     Application.Current.UserAppTheme = OSAppTheme.Dark;
                 }
                 else
@@ -249,7 +255,8 @@ namespace GarveDor.Views
                     {
                         resources.Remove(darkTheme);
                     }
-                    resources.Add(new ThemeResources.LightTheme());
+                    if (!themeDictionaries.Any())
+                        resources.Add(new ThemeResources.LightTheme());
                     Application.Current.UserAppTheme = OSAppTheme.Light;
                 }
             }

@@ -140,7 +140,7 @@ namespace GarveDor.ViewModels
                 portRulesAll = await _apiServices.GetPortRulesAsync();
                 Settings.PortRules = portRulesAll;
             }
-            if (portRulesAll != null && !portRulesAll.ContainsKey(cfgModel.ModelNum))
+            if (portRulesAll != null && cfgModel != null && !portRulesAll.ContainsKey(cfgModel.ModelNum))
             {
                 return true;
             }
