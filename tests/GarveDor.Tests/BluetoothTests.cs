@@ -68,7 +68,11 @@ namespace GarveDor.Tests
             {
                 var screen = phone.Do("tap Bluetooth", "tap Preferences", "pick Temperature °C", "back");
                 Assert.StartsWith("== BluetoothPickerPage", screen);
-                Assert.Contains("#6 Temperature | -7.4 °C", phone.Connect(2, "ic_thermometer"));
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");   // the logger still writes 18.6
+                screen = phone.Connect(2, "ic_thermometer");
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+                Assert.Contains("#6 Temperature | -7,4 °C", screen);
                 Assert.Equal(0, phone.Store.UnitPref(phone.Store.FindUser("grower@example.com"), 1));
             }
             using (var phone = new Phone())
