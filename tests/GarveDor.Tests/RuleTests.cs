@@ -35,10 +35,10 @@ namespace GarveDor.Tests
 
             result = new DeviceConfiguration().InitCfgFromHeader("%HC;3010;Mast;0;0;0;thirty;15;UTC;1;1;60;1;18;1;1A2B").Result;
             Assert.Equal(OperationResult.OperationStatusType.Error, result.Status);
+            Assert.Null(result.Message);
 
             result = new DeviceConfiguration().InitCfgFromHeader("%HC;301;Mast;0;0;0;30;15;UTC;1;1;60;1;18;1;1A2B").Result;
             Assert.Equal(OperationResult.OperationStatusType.Error, result.Status);
-            Assert.Null(result.Message);
         }
 
         [Fact]
