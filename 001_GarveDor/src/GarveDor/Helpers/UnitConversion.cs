@@ -24,12 +24,12 @@ namespace GarveDor.Helpers
 
         // Converts the origin temperature or pressure units to those defined by the target units.
         // Returns true if converted, false if values not converted.
-        public static bool Convert(String value, int defaultUnitId, int targeUnitId, out string convertedValue)
+        public static bool Convert(String value, int defaultUnitId, int targetUnitId, out string convertedValue)
         {
             bool converted = false;  
             convertedValue = value;
 
-            if ((value == null) || (defaultUnitId == targeUnitId) || !decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var val))
+            if ((value == null) || (defaultUnitId == targetUnitId) || !decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var val))
             {
                 return false;
             }
@@ -37,7 +37,7 @@ namespace GarveDor.Helpers
             switch (defaultUnitId)
             {
                 case (int)_unit.F:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.C:
                             val = Temperature.FToC(val);
@@ -46,7 +46,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.C:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.F:
                             val = Temperature.CToF(val);
@@ -55,7 +55,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.inches:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.mm:
                             val = Length.InToMm(val);
@@ -64,7 +64,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.mm:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.inches:
                             val = Length.MmToIn(val);
@@ -73,7 +73,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.hPa:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.inHg:
                             val = Pressure.HPaToInHg(val);
@@ -86,7 +86,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.inHg:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.hPa:
                             val = Pressure.InHgToHPa(val);
@@ -99,7 +99,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.mmHg:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.inHg:
                             val = Pressure.MmHgToInHg(val);
@@ -112,7 +112,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.PSI:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.kPa:
                             val = Compaction.PsiToKPa(val);
@@ -121,7 +121,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.kPa:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.PSI:
                             val = Compaction.KPaToPsi(val);
@@ -130,7 +130,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.mph:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.kph:
                             val = Speed.MphToKph(val);
@@ -147,7 +147,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.kph:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.mph:
                             val = Speed.KphToMph(val);
@@ -164,7 +164,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.knots:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.mph:
                             val = Speed.KnToMph(val);
@@ -181,7 +181,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.mps:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.mph:
                             val = Speed.MpsToMph(val);
@@ -198,7 +198,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.dF:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.dC:
                             val = Temperature.DegreesFToDegreesC(val);
@@ -207,7 +207,7 @@ namespace GarveDor.Helpers
                     }
                     break;
                 case (int)_unit.dC:
-                    switch (targeUnitId)
+                    switch (targetUnitId)
                     {
                         case (int)_unit.dF:
                             val = Temperature.DegreesCToDegreesF(val);

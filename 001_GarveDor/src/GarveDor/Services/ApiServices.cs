@@ -784,7 +784,7 @@ namespace GarveDor.Services
         {
             public int Count { get; set; }
         }
-        public async Task<bool> CheckAlertsAync()
+        public async Task<bool> CheckAlertsAsync()
         {
             var result = await PostRequestAsync("alert/CheckActiveAlerts");
             ActiveAlerts al = null;

@@ -20,7 +20,7 @@ namespace GarveDor.ViewModels
             Characteristics = new ObservableCollection<BluetoothCharacteristic>();
         }
 
-        public async Task<bool> InitCharacteritics()
+        public async Task<bool> InitCharacteristics()
         {
             try
             {

@@ -41,7 +41,7 @@ namespace GarveDor.ViewModels
                     Equipment.Add(device);
                 }
                 IsBatteryLow = equipment.Any(d => d.IsBatteryLow);
-                AlertsActive = await _apiServices.CheckAlertsAync();
+                AlertsActive = await _apiServices.CheckAlertsAsync();
                 IsInitialized = true;
             }
             OnViewModelChanged();

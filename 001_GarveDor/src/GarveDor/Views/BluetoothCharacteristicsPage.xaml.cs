@@ -147,7 +147,7 @@ namespace GarveDor.Views
             var paddings = Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SafeAreaInsets(On<iOS>());
             Header.HeightRequest += paddings.Top;
 
-            var result = await _viewModel.InitCharacteritics();
+            var result = await _viewModel.InitCharacteristics();
             if (!result)
             {
                 await Navigation.PopAsync();
