@@ -17,7 +17,7 @@ namespace GarveDor.Helpers
         private SoilInfo(InternalSoilInfo soilInfo)
         {
             Map = soilInfo.Map;
-            _SoilTypes = soilInfo._SoilTypes;
+            _SoilTypes = soilInfo.SoilTypes;
         }
 
         public Dictionary<int, List<SoilItem>> Map { get; private set; }
@@ -82,16 +82,16 @@ namespace GarveDor.Helpers
             }
 
             internalData.Map = newMap ?? new Dictionary<int, List<SoilItem>>();
-            internalData._SoilTypes = new Dictionary<int, string>();
+            internalData.SoilTypes = new Dictionary<int, string>();
  
             //build the list of uniqu soil types we support
             foreach (var entry in internalData.Map)
             {
                 foreach (var item in entry.Value)
                 {
-                    if (!internalData._SoilTypes.ContainsKey(item.Id))
+                    if (!internalData.SoilTypes.ContainsKey(item.Id))
                     {
-                        internalData._SoilTypes[item.Id] = item.Name;
+                        internalData.SoilTypes[item.Id] = item.Name;
                     }
                 }
             }
@@ -106,7 +106,7 @@ namespace GarveDor.Helpers
         private class InternalSoilInfo
         {
             public Dictionary<int, List<SoilItem>> Map { get; set;}
-            public Dictionary<int, string> _SoilTypes { get; set;}
+            public Dictionary<int, string> SoilTypes { get; set;}
         }
     }
 }

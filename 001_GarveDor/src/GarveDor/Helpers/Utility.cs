@@ -47,9 +47,9 @@ namespace GarveDor.Helpers
                 statusColor = (Color)Application.Current.Resources.MergedDictionaries.First()["UploadStatusNotOKColor"];
                 return "NotOK.png";
             }
-            var start = new DateTime(1970, 1, 1, 0, 0, 0);
-            DateTime epoch = start.AddSeconds(lastUploadTime.Value);
-            var totalMinutes = (DateTime.UtcNow - epoch).TotalMinutes;
+            var epoch = new DateTime(1970, 1, 1, 0, 0, 0);
+            DateTime lastUpload = epoch.AddSeconds(lastUploadTime.Value);
+            var totalMinutes = (DateTime.UtcNow - lastUpload).TotalMinutes;
 
             double? intervals = totalMinutes / uploadInterval;
 

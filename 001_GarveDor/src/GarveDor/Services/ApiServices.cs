@@ -203,17 +203,17 @@ namespace GarveDor.Services
             try
             {
                 var result = await PostRequestAsync("reports/GetDLIReport", args);
-                DLISeriesData dataPoints = JsonConvert.DeserializeObject<DLISeriesData>(result);
+                DLISeriesData seriesData = JsonConvert.DeserializeObject<DLISeriesData>(result);
 
-                foreach (var xy in dataPoints.Data)
+                foreach (var xy in seriesData.Data)
                 {
-                    dataPoints.DataPoints.Add(new TimeDataPoint()
+                    seriesData.DataPoints.Add(new TimeDataPoint()
                     {
                         Timestamp = _epoch.AddMilliseconds(xy.X),
                         Value = xy.Y
                     });
                 }
-                return dataPoints;
+                return seriesData;
             }
             catch (Exception)
             {
@@ -351,10 +351,9 @@ namespace GarveDor.Services
                             else if (type.Equals(typeof(System.Int64)))
                                 value = (long)pair[1];
                             else continue;
-                            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                             curSeries.DataPoints.Add(new TimeDataPoint()
                             {
-                                Timestamp = epoch.AddMilliseconds(timestamp),
+                                Timestamp = _epoch.AddMilliseconds(timestamp),
                                 Value = (decimal)value
                             });
                         }
@@ -596,12 +595,12 @@ namespace GarveDor.Services
             {
                 return null;
             }
-            Dictionary<int, SensorType> md = new Dictionary<int, SensorType>();
-            foreach (var m in sl)
+            Dictionary<int, SensorType> sd = new Dictionary<int, SensorType>();
+            foreach (var s in sl)
             {
-                md[m.Id] = m;
+                sd[s.Id] = s;
             }
-            return md;
+            return sd;
         }
         public async Task<Dictionary<string, List<PortRule>>> GetPortRulesAsync()
         {
@@ -621,16 +620,16 @@ namespace GarveDor.Services
         public async Task<List<UnitGroup>> GetUnitGroupsAsync(bool allowAnonymous = false)
         {
             var result = await PostRequestAsync(allowAnonymous ? "usersettings/GetUnitGroupsAnon" : "usersettings/GetUnitGroups");
-            List<UnitGroup> rl = null;
+            List<UnitGroup> ul = null;
             try
             {
-                rl = JsonConvert.DeserializeObject<List<UnitGroup>>(result);
+                ul = JsonConvert.DeserializeObject<List<UnitGroup>>(result);
             }
             catch (Exception)
             {
                 return null;
             }
-            return rl;
+            return ul;
         }
 
         public async Task<ResetPasswordResponse>
@@ -735,8 +734,7 @@ namespace GarveDor.Services
 
             try
             {
-                var sensorOpts = JsonConvert.DeserializeObject<List<SensorOpt>>(result);
-                return sensorOpts;
+                return JsonConvert.DeserializeObject<List<SensorOpt>>(result);
             }
             catch (Exception)
             {
@@ -801,7 +799,7 @@ namespace GarveDor.Services
 
         private async Task<string> GetJsonRequestAsync(string path, List<KeyValuePair<string, string>> args = null)
         {
-            var palString = new StringBuilder(Constants.BaseApiAddress.Replace("API", Settings.Host) + path);
+            var url = new StringBuilder(Constants.BaseApiAddress.Replace("API", Settings.Host) + path);
             List<string> argList = new List<string>();
             if (args != null)
             {
@@ -810,11 +808,11 @@ namespace GarveDor.Services
                     sb.AppendFormat("{0}={1}", arg.Key, arg.Value);
                     argList.Add(sb.ToString());
                 }
-                palString.AppendFormat("?{0}", string.Join("&", argList.ToArray()));
+                url.AppendFormat("?{0}", string.Join("&", argList.ToArray()));
             }
 
-            var request = new HttpRequestMessage(HttpMethod.Get, palString.ToString());
-            return await PostRequestAsync(request);
+            var request = new HttpRequestMessage(HttpMethod.Get, url.ToString());
+            return await SendRequestAsync(request);
         }
 
         private async Task<string> PostJsonRequestAsync(string path, Dictionary<string, object> args = null)
@@ -825,7 +823,7 @@ namespace GarveDor.Services
             {
                 Content = (args == null) ? null : new StringContent(JsonConvert.SerializeObject(args), Encoding.UTF8, "application/json")
             };
-            return await PostRequestAsync(request);
+            return await SendRequestAsync(request);
         }
 
         private async Task<string> PostRequestAsync(string path, List<KeyValuePair<string, string>> args = null)
@@ -837,10 +835,10 @@ namespace GarveDor.Services
             {
                 Content = (args == null) ? null : new FormUrlEncodedContent(args)
             };
-            return await PostRequestAsync(request);
+            return await SendRequestAsync(request);
         }
 
-        private async Task<string> PostRequestAsync(HttpRequestMessage request)
+        private async Task<string> SendRequestAsync(HttpRequestMessage request)
         {
             try
             {
