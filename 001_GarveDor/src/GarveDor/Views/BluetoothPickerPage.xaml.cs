@@ -34,7 +34,7 @@ namespace GarveDor.Views
         public BluetoothPickerPage(bool returnToLogin)
         {
             InitializeComponent();
-            BackButton.TextColor = (Device.RuntimePlatform == "Android" ? Color.White : Color.Blue);
+            BackButton.TextColor = (Device.RuntimePlatform == Device.Android ? Color.White : Color.Blue);
             BackButton.IsVisible = returnToLogin;
             InitializePage();
         }

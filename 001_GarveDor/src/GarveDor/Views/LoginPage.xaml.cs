@@ -61,7 +61,7 @@ namespace GarveDor.Views
 
             LoggedIn?.Invoke(this, new EventArgs());
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 MessagingCenter.Send<LoginPage>(this, "iOSOnAppearingKludge");
             }

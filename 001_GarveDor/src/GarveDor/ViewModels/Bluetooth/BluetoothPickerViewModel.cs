@@ -38,7 +38,7 @@ namespace GarveDor.ViewModels
 
             try
             {
-                if (Device.RuntimePlatform == "Android")
+                if (Device.RuntimePlatform == Device.Android)
                 {
                     int sdk = DependencyService.Get<IAppInfo>().GetSdkVersion();
                     if (sdk >= 28)
