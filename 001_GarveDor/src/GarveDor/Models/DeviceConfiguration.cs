@@ -64,8 +64,8 @@ namespace GarveDor.Models
             string model = values[1].Trim();
             string equipName = values[2].Trim();
             string utcOffset = values[5];
-            int iTmp = 0;
-            if (utcOffset.Length > 0 && !int.TryParse(utcOffset, out iTmp))
+            int utcOffsetValue = 0;
+            if (utcOffset.Length > 0 && !int.TryParse(utcOffset, out utcOffsetValue))
             {
                 return new OperationResult { Status = OperationResult.OperationStatusType.Error };
             }
@@ -182,15 +182,15 @@ namespace GarveDor.Models
                             switch (nSensors)
                             {
                                 case 1:
-                                    iSensorType = 3;
+                                    iSensorType = (int)SensorTypes.Id.SoilTemperature;
                                     break;
 
                                 case 2:
-                                    iSensorType = 24;
+                                    iSensorType = (int)SensorTypes.Id.Temperature;
                                     break;
 
                                 case 3:
-                                    iSensorType = 27;
+                                    iSensorType = (int)SensorTypes.Id.WaterScoutTemperature;
                                     break;
 
                                 default:
@@ -307,8 +307,8 @@ namespace GarveDor.Models
             list.Add(Pup.ReportingInterval.ToString() ?? "30");
             list.Add(Pup.PortCount.ToString());
 
-            SensorInfo ss = await SensorInfo.Instance;
-            if (ss.Map.Count == 0)
+            SensorInfo sensorInfo = await SensorInfo.Instance;
+            if (sensorInfo.Map.Count == 0)
             {
                 return null;
             }
@@ -333,17 +333,17 @@ namespace GarveDor.Models
             for (int p = 0; p < Pup.PortCount; p++)
             {
                 ArrayList sensors = new ArrayList();
-                int fortybytes = 0;
+                int portBits = 0;
                 if (p < ports.Count && ports[p] != null)
                 {
                     int nSensors = ports[p].SensorCount ?? 0;
                     CfgPup.CfgPupPort.CfgPupPortsSensor[] psensors = ports[p].CfgPupPortsSensors.ToArray();
                     int sensorType = ports[p].SensorType_ID ?? 0;
-                    if (!ss.Map.ContainsKey(sensorType))
+                    if (!sensorInfo.Map.ContainsKey(sensorType))
                     {
                         return null;
                     }
-                    SensorType st = ss.Map[sensorType];
+                    SensorType st = sensorInfo.Map[sensorType];
                     sensors.Add((ports[p].Technology ?? 0).ToString("X"));
                     sensors.Add((ports[p].MeasurementInterval ?? st.MeasurementInterval).ToString());
                     sensors.Add(nSensors.ToString());
@@ -351,11 +351,11 @@ namespace GarveDor.Models
                     for (int s = 0; s < nSensors; s++)
                     {
                         sensorType = psensors[s].SensorType_ID ?? 0;
-                        if (sensorType == 0 || !ss.Map.ContainsKey(sensorType))
+                        if (sensorType == 0 || !sensorInfo.Map.ContainsKey(sensorType))
                         {
                             return null;
                         }
-                        st = ss.Map[sensorType];
+                        st = sensorInfo.Map[sensorType];
                         sensors.Add(st.SensorCode);
                         int bits = 0;
                         if (psensors[s].Average)
@@ -374,7 +374,7 @@ namespace GarveDor.Models
                         {
                             bits += 0x08;
                         }
-                        fortybytes |= bits;
+                        portBits |= bits;
                         sensors.Add(bits.ToString("X"));
                         if (bits > 0)
                         {
@@ -382,7 +382,7 @@ namespace GarveDor.Models
                         }
                     }
                 }
-                if (fortybytes == 0)
+                if (portBits == 0)
                 {
                     sensors.Clear();
                     sensors.Add(0);
