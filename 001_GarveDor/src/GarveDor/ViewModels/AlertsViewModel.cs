@@ -78,8 +78,7 @@ namespace GarveDor.ViewModels
 
                         string txt = state.SensorName + " " + state.AlertThreshold + " !";
 
-                        Span s;
-                        formattedString.Spans.Add(s = new Span()
+                        formattedString.Spans.Add(new Span()
                         {
                             Text = nl + txt,
                             FontAttributes = FontAttributes.Bold,
@@ -124,8 +123,7 @@ namespace GarveDor.ViewModels
                         string exclam = state.IsActive == true ? " !" : "";
                         string txt = state.SensorName + " " + state.AlertThreshold + exclam;
 
-                        Span span;
-                        formattedString.Spans.Add(span = new Span()
+                        formattedString.Spans.Add(new Span()
                         {
                             Text = nl + txt,
                             FontAttributes = FontAttributes.Bold,

@@ -78,8 +78,7 @@ namespace GarveDor.ViewModels
             CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             try
             {
-                IService service = await device.GetServiceAsync(guid, cts.Token);
-                return service;
+                return await device.GetServiceAsync(guid, cts.Token);
             }
             catch
             {

@@ -258,7 +258,7 @@ namespace GarveDor.ViewModels
                 // show the "Other" tab and allow setting north when sensor type 33 is configured
                 foreach (var port in configuration.Pup.CfgPupPorts)
                 {
-                    if (port.SensorType_ID == 33)
+                    if (port.SensorType_ID == (int)SensorTypes.Id.Wind)
                     {
                         ShowOtherTab = true;
                         AllowSetNorth = true;                            
@@ -285,13 +285,13 @@ namespace GarveDor.ViewModels
 
                 Ports [index].Sensors.Clear ();
                 int sensorNumber = 0;
-                foreach (var add in port.CfgPupPortsSensors)
+                foreach (var cfgSensor in port.CfgPupPortsSensors)
                 {
                     Ports [index].Sensors.Add (new PortInfo.SensorInfo 
                         { 
                             Number = ++sensorNumber,
-                            SensorTypeId = add.SensorType_ID ?? 0,
-                            Name = sensorMap.ContainsKey (add.SensorType_ID ?? 0) ? sensorMap[add.SensorType_ID ?? 0]?.Description : null
+                            SensorTypeId = cfgSensor.SensorType_ID ?? 0,
+                            Name = sensorMap.ContainsKey (cfgSensor.SensorType_ID ?? 0) ? sensorMap[cfgSensor.SensorType_ID ?? 0]?.Description : null
                         });
                 }
             }
@@ -313,15 +313,15 @@ namespace GarveDor.ViewModels
             try
             {
                 IService service = await GetServiceAsync (_device.Device, _uuids.DeviceCommands_Service_UUID);
-                byte[] 	data = { 4, 
-                                 21
+                byte[] 	data = { BluetoothDeviceCommands.SetNorth, 
+                                 BluetoothDeviceCommands.NAK
                 };
                 if (!await WriteToCharacteristicAsync(service, _uuids.Command_Characteristic_UUID, data))
                 {
                     return BluetoothOpResult.Disconnected;
                 }
                 data = await ReadCharacteristicAsync (service, _uuids.Command_Characteristic_UUID);
-                if (data.Length != 2 || data[0] != 4 || data[1] != 6)
+                if (data.Length != 2 || data[0] != BluetoothDeviceCommands.SetNorth || data[1] != BluetoothDeviceCommands.ACK)
                 {
                     return BluetoothOpResult.Disconnected;
                 }
@@ -413,18 +413,16 @@ namespace GarveDor.ViewModels
 
             DateTime utcNow = DateTime.UtcNow;
 
-            int data2 = (int)(utcNow.Year & 0xFF00) >> 8;
-            data[0] = (byte)data2;
-            data2 = (int)utcNow.Year & 0xFF;
-            data[1] = (byte)data2;
+            data[0] = (byte)((utcNow.Year & 0xFF00) >> 8);
+            data[1] = (byte)(utcNow.Year & 0xFF);
             data[2] = (byte)utcNow.Month;
             data[3] = (byte)utcNow.Day;
             data[4] = (byte)utcNow.Hour;
             data[5] = (byte)utcNow.Minute;
             data[6] = (byte)utcNow.Second;
-            data[7] = (byte)0;
-            data[8] = (byte)0;
-            data[9] = (byte)0;
+            data[7] = 0;
+            data[8] = 0;
+            data[9] = 0;
 
             return data;
         }

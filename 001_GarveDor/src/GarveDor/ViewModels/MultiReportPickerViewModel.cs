@@ -14,8 +14,8 @@ namespace GarveDor.ViewModels
 
         private bool _DevicesVisible = false;
         private bool _IsRunReady = false;
-        private bool _IsBusy1 = false;
-        private bool _IsBusy2 = false;
+        private bool _IsLoadingDevices = false;
+        private bool _IsLoadingReport = false;
 
         ObservableCollection<SelectedDeviceData> _SelectedDevices;
         ObservableCollection<SelectedDeviceData> _UnselectedDevices;
@@ -35,15 +35,15 @@ namespace GarveDor.ViewModels
             get => _IsRunReady;
             set => SetPropertyValue(ref _IsRunReady, value);
         }
-        public bool IsBusy1
+        public bool IsLoadingDevices
         {
-            get => _IsBusy1;
-            set => SetPropertyValue(ref _IsBusy1, value);
+            get => _IsLoadingDevices;
+            set => SetPropertyValue(ref _IsLoadingDevices, value);
         }
-        public bool IsBusy2
+        public bool IsLoadingReport
         {
-            get => _IsBusy2;
-            set => SetPropertyValue(ref _IsBusy2, value);
+            get => _IsLoadingReport;
+            set => SetPropertyValue(ref _IsLoadingReport, value);
         }
 
         public ObservableCollection<SelectedDeviceData> SelectedDevices
@@ -79,9 +79,9 @@ namespace GarveDor.ViewModels
 
         public async Task<bool> LoadReportData()
         {
-            IsBusy2 = true;
+            IsLoadingReport = true;
             SeriesData = await _apiServices.GetMultiStationReportAsync(SensorSelectors(), StartDate, EndDate);
-            IsBusy2 = false;
+            IsLoadingReport = false;
             if (SeriesData == null) { return false; }
             return true;
         }
@@ -90,9 +90,9 @@ namespace GarveDor.ViewModels
         {
             if (UnselectedDevices != null) return true;
 
-            IsBusy1 = true;
+            IsLoadingDevices = true;
             var items = await _apiServices.GetEquipmentAsync();
-            IsBusy1 = false;
+            IsLoadingDevices = false;
             if (items == null) return false;
 
             Devices = new Dictionary<string, SelectedDeviceData>();

@@ -40,16 +40,16 @@ namespace GarveDor.ViewModels
 
         public async Task<bool>  LoadData()
         {
-            SensorSeriesData  rd = await _apiServices.GetCurrentSensorDataAsync(_serialNumber, _sensorDataItem.PortNum, _sensorDataItem.SensorTypeId.ToString(), _sensorDataItem.SensorInfo);
-            if (rd == null || rd.Series.Count == 0)
+            SensorSeriesData  sensorSeriesData = await _apiServices.GetCurrentSensorDataAsync(_serialNumber, _sensorDataItem.PortNum, _sensorDataItem.SensorTypeId.ToString(), _sensorDataItem.SensorInfo);
+            if (sensorSeriesData == null || sensorSeriesData.Series.Count == 0)
             {
                 OnViewModelChanged();
                 return false;
             }
 
-            SeriesData = new ObservableCollection<TimeDataPoint>(rd.Series[0].DataPoints);
-            SeriesName = rd.Series[0].name;
-            SeriesUnitSymbol = rd.SeriesUnitSymbol;
+            SeriesData = new ObservableCollection<TimeDataPoint>(sensorSeriesData.Series[0].DataPoints);
+            SeriesName = sensorSeriesData.Series[0].name;
+            SeriesUnitSymbol = sensorSeriesData.SeriesUnitSymbol;
             OnViewModelChanged();
             return true;
 

@@ -180,12 +180,12 @@ namespace GarveDor.ViewModels
             {
                 IService service = await GetServiceAsync(_device.Device, _uuids.DeviceCommands_Service_UUID);
 
-                byte[] writeBytes = { 1, 0x15 };
+                byte[] writeBytes = { BluetoothDeviceCommands.ForceUpload, BluetoothDeviceCommands.NAK };
                 if (!await WriteToCharacteristicAsync(service, _uuids.Command_Characteristic_UUID, writeBytes))
                     return BluetoothOpResult.Disconnected;
 
                 writeBytes = await ReadCharacteristicAsync(service, _uuids.Command_Characteristic_UUID);
-                if (writeBytes.Length != 2 || writeBytes[0] != 1 || writeBytes[1] != 6)
+                if (writeBytes.Length != 2 || writeBytes[0] != BluetoothDeviceCommands.ForceUpload || writeBytes[1] != BluetoothDeviceCommands.ACK)
                     return BluetoothOpResult.Disconnected;
             }
             catch
@@ -219,12 +219,12 @@ namespace GarveDor.ViewModels
             TimeSinceLastUpload = value.HasValue ? value.Value.ToString() : null;
         }
 
-        private string _LastHC;
+        private string _LastCurrentConditions;
         private async Task UpdateCurrentConditions(string valueString)
         {
-            if (valueString != _LastHC)
+            if (valueString != _LastCurrentConditions)
             {
-                _LastHC = valueString;
+                _LastCurrentConditions = valueString;
 
                 string[] values = valueString.Split(';');
                 if (values.Length >= 6)
@@ -243,8 +243,8 @@ namespace GarveDor.ViewModels
                     }
 
                     Sensors.Clear();
-                    Sensors.Add(new SensorValue() { SensorTypeId = 38, Name = "Modem Signal Strength", Units = "", Value = values[2] });
-                    Sensors.Add(new SensorValue() { SensorTypeId = 29, Name = "Battery Level", Units = "%", Value = values[3] });
+                    Sensors.Add(new SensorValue() { SensorTypeId = (int)SensorTypes.Id.SignalStrength, Name = "Modem Signal Strength", Units = "", Value = values[2] });
+                    Sensors.Add(new SensorValue() { SensorTypeId = (int)SensorTypes.Id.ModemBatteryLevel, Name = "Battery Level", Units = "%", Value = values[3] });
 
                     List<string> measurements = values.Skip(5).Take(values.Length - 7).ToList();
                     int measNdx = 0;

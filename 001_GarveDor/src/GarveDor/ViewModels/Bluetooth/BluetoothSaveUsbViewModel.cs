@@ -33,7 +33,7 @@ namespace GarveDor.ViewModels
                 // Ask device to start USB save
                 _service = await GetServiceAsync(_device.Device, _uuids.DeviceCommands_Service_UUID);
 
-                byte[] writeBytes = { (byte)(mode == SaveUsbMode.All ? 2 : 6), 21 };
+                byte[] writeBytes = { mode == SaveUsbMode.All ? BluetoothDeviceCommands.SaveToUSB : BluetoothDeviceCommands.SaveToUSBNew, BluetoothDeviceCommands.NAK };
                 if (!await WriteToCharacteristicAsync(_service, _uuids.Command_Characteristic_UUID, writeBytes))
                     return BluetoothOpResult.Disconnected;
 
@@ -59,7 +59,7 @@ namespace GarveDor.ViewModels
 
             RemoveSubscription(_service, _uuids.Command_Characteristic_UUID);
 
-            if (data.Length != 2 || data[1] != 6)
+            if (data.Length != 2 || data[1] != BluetoothDeviceCommands.ACK)
             {
                 result = BluetoothOpResult.Error;
             }
