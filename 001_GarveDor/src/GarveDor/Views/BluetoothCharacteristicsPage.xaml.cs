@@ -133,9 +133,9 @@ namespace GarveDor.Views
         private void _txInput_TextChanged(object sender, TextChangedEventArgs e)
         {
             var str = new StringBuilder();
-            foreach (var ch in Encoding.UTF8.GetBytes(_txInput.Text))
+            foreach (var b in Encoding.UTF8.GetBytes(_txInput.Text))
             {
-                str.AppendFormat("{0:x2}", ch);
+                str.AppendFormat("{0:x2}", b);
             }
 
             _hexInput.Text = str.ToString();

@@ -48,8 +48,8 @@ namespace GarveDor.Views
 
 		private async void Handle_Save(object sender, EventArgs e)
 		{
-			var yes = await DisplayAlert("Are you sure?", "Changing modem settings can render the device unresponsive if set incorrectly.  Are you sure?", "No", "Yes");
-			if (yes) return;
+			var declined = await DisplayAlert("Are you sure?", "Changing modem settings can render the device unresponsive if set incorrectly.  Are you sure?", "No", "Yes");
+			if (declined) return;
 
 			SetBusy(true);
 			var result = await _viewModel.SaveSettings();

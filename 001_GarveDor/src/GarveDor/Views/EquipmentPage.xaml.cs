@@ -20,7 +20,7 @@ namespace GarveDor.Views
         string _equipmentOrder;
         string _customerId;
         bool _isRefreshing = false;
-        bool _isInitialized = false;
+        bool _safeAreaApplied = false;
         NotificationPopup _notificationPopup;
         #endregion
 
@@ -102,7 +102,7 @@ namespace GarveDor.Views
             EquipmentListView.ResetSwipe(false);
             _swipedItem = null;
             CustomerName.Text = Settings.CustomerName;
-            if (_isInitialized)
+            if (_safeAreaApplied)
             {
                 return;
             }
@@ -110,7 +110,7 @@ namespace GarveDor.Views
             var safeArea = Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SafeAreaInsets(On<Xamarin.Forms.PlatformConfiguration.iOS>());
             Header.HeightRequest += safeArea.Top;
 
-            _isInitialized = true;
+            _safeAreaApplied = true;
         }
 
         protected override void OnDisappearing()

@@ -90,7 +90,7 @@ namespace GarveDor.Views
             PullToRefresh.IsRefreshing = true;
 
             var command = new CommandWithAuth(this.Content,
-                                              new CommandWithAuth.Command(_viewModel.LoadData),
+                                              _viewModel.LoadData,
                                               false);
 
             await command.ExecuteAsync();

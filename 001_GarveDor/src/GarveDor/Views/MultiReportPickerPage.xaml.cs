@@ -96,10 +96,10 @@ namespace GarveDor.Views
             DeviceList.ResetSwipe(false);
 
             var deviceSerialNumber = _swipedItem.SerialNumber;
-            var sensorValueArray = _viewModel.SelectedSensors.ContainsKey(deviceSerialNumber) ? _viewModel.SelectedSensors[deviceSerialNumber] : null;
+            var currentSensors = _viewModel.SelectedSensors.ContainsKey(deviceSerialNumber) ? _viewModel.SelectedSensors[deviceSerialNumber] : null;
             var lockedSensorUnits = _viewModel.LockedSensorUnits(deviceSerialNumber);
 
-            var modal = new SensorPickerModalPage(deviceSerialNumber, sensorValueArray, lockedSensorUnits, SaveDeviceSensors);
+            var modal = new SensorPickerModalPage(deviceSerialNumber, currentSensors, lockedSensorUnits, SaveDeviceSensors);
             await Navigation.PushModalAsync(modal);
         }
 

@@ -63,7 +63,7 @@ namespace GarveDor.Views
 				// Create template for trackball
 				var tooltipTemplate = new DataTemplate(() =>
 				{
-					var tooltipSV = new StackLayout
+					var tooltipLayout = new StackLayout
 					{
 						BackgroundColor = (Color)Application.Current.Resources.MergedDictionaries.First()["TrackballLabelBackgroundColor"],
 						Spacing = 0,
@@ -71,7 +71,7 @@ namespace GarveDor.Views
 						Margin = new Thickness(0)
 					};
 
-					var tooltipL = new Label
+					var seriesNameLabel = new Label
 					{
 						TextColor = (Color)Application.Current.Resources.MergedDictionaries.First()["TrackballLabelTextColor"],
 						FontAttributes = FontAttributes.Bold,
@@ -80,10 +80,10 @@ namespace GarveDor.Views
 						HorizontalOptions = LayoutOptions.Start,
 						VerticalTextAlignment = TextAlignment.Center
 					};
-					tooltipL.SetBinding(Label.TextProperty, new Binding("name", source: data));
-					tooltipSV.Children.Add(tooltipL);
+					seriesNameLabel.SetBinding(Label.TextProperty, new Binding("name", source: data));
+					tooltipLayout.Children.Add(seriesNameLabel);
 
-					var tooltipL1 = new Label
+					var timestampLabel = new Label
 					{
 						TextColor = (Color)Application.Current.Resources.MergedDictionaries.First()["TrackballLabelTextColor"],
 						FontAttributes = FontAttributes.Bold,
@@ -92,10 +92,10 @@ namespace GarveDor.Views
 						HorizontalOptions = LayoutOptions.Center,
 						VerticalTextAlignment = TextAlignment.Center
 					};
-					tooltipL1.SetBinding(Label.TextProperty, new Binding("Timestamp", stringFormat: "{0:MMMM d, yyyy HH:mm}"));
-					tooltipSV.Children.Add(tooltipL1);
+					timestampLabel.SetBinding(Label.TextProperty, new Binding("Timestamp", stringFormat: "{0:MMMM d, yyyy HH:mm}"));
+					tooltipLayout.Children.Add(timestampLabel);
 
-					var StackLayout1 = new StackLayout()
+					var valueLayout = new StackLayout()
 					{
 						Orientation = StackOrientation.Horizontal,
 						HorizontalOptions = LayoutOptions.Start,
@@ -105,7 +105,7 @@ namespace GarveDor.Views
 						Margin = new Thickness(0)
 					};
 
-					var tooltipL2 = new Label
+					var valueLabel = new Label
 					{
 						TextColor = Color.White,
 						FontAttributes = FontAttributes.Bold,
@@ -113,12 +113,12 @@ namespace GarveDor.Views
 						FontSize = 12,
 						VerticalTextAlignment = TextAlignment.Center
 					};
-					tooltipL2.SetBinding(Label.TextProperty, new Binding("Value", stringFormat: _seriesData.YAxisAttributesList[data.yAxis].Format.Replace("{value}", "{0:F1}")));
-					StackLayout1.Children.Add(tooltipL2);
+					valueLabel.SetBinding(Label.TextProperty, new Binding("Value", stringFormat: _seriesData.YAxisAttributesList[data.yAxis].Format.Replace("{value}", "{0:F1}")));
+					valueLayout.Children.Add(valueLabel);
 
-					tooltipSV.Children.Add(StackLayout1);
+					tooltipLayout.Children.Add(valueLayout);
 
-					return tooltipSV;
+					return tooltipLayout;
 				});
 
 				// Create a LineSeries for this object and retrieve the chart values

@@ -104,11 +104,11 @@ namespace GarveDor.Views
                 List<PortRule> modelPortRules = (_modelNum != null && portRulesAll.ContainsKey(_modelNum)) ? portRulesAll[_modelNum] : null;
                 if (modelPortRules != null && _portInfo.Index < modelPortRules.Count)
                 {
-                    PortRule portRules = modelPortRules[_portInfo.Index];
-                    fixedSensorType = portRules.IsFixed;
-                    for (int i = 0; i < portRules.Sensors.Count; i++)
+                    PortRule portRule = modelPortRules[_portInfo.Index];
+                    fixedSensorType = portRule.IsFixed;
+                    for (int i = 0; i < portRule.Sensors.Count; i++)
                     {
-                        sensorTypeId = portRules.Sensors[i];
+                        sensorTypeId = portRule.Sensors[i];
                         if (sensorTypes.ContainsKey(sensorTypeId))
                         {
                             possibleSensors.Add(new SensorItem { SensorTypeId = sensorTypeId, Description = sensorTypes[sensorTypeId].Description });
@@ -212,16 +212,16 @@ namespace GarveDor.Views
 
                 if (SoilType.IsVisible && SoilType.SelectedValue != null) // fill in any remaining ports if available.
                 {
-                    SoilItem item2 = (SoilItem)SoilType.SelectedItem;
-                    _portInfo.SoilTypeId = item2.Id;
-                    _portInfo.SoilTypeName = item2.Name;
+                    SoilItem soilItem = (SoilItem)SoilType.SelectedItem;
+                    _portInfo.SoilTypeId = soilItem.Id;
+                    _portInfo.SoilTypeName = soilItem.Name;
 
                     for (int i = _portIndex+1; i < _viewModel.Ports.Count; i++)
                     {
                         if ((_viewModel.Ports[i].ShowSoilType)&&(_viewModel.Ports[i].SoilTypeId == 0))
                         {
-                            _viewModel.Ports[i].SoilTypeId = item2.Id;
-                            _viewModel.Ports[i].SoilTypeName = item2.Name;
+                            _viewModel.Ports[i].SoilTypeId = soilItem.Id;
+                            _viewModel.Ports[i].SoilTypeName = soilItem.Name;
                         }
                     }
                 }

@@ -297,7 +297,7 @@ namespace GarveDor.Views
 
             _viewModel.Configuration.Pup.Latitude = _deviceLocation.Latitude;
             _viewModel.Configuration.Pup.Longitude = _deviceLocation.Longitude;
-            _viewModel.Configuration.Pup.Altitude = altitude == null ? (string)null : ((int)altitude).ToString();
+            _viewModel.Configuration.Pup.Altitude = altitude == null ? null : ((int)altitude).ToString();
 
             if (altitude == null)
             {

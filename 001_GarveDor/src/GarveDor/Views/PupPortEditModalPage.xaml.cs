@@ -77,15 +77,15 @@ namespace GarveDor.Views
                         // DR21: Could have rules with no sensors for ports with FactoryModbusParams lists
                         for (; index > 0 && ruleSet[index].Sensors.Count == 0; index--) { }
 
-                        var pr = ruleSet[index];
+                        var portRule = ruleSet[index];
                         // Could be that the firmware reports sensors not on the port in the cache
                         // So send the whole list and let the drop-down display only valid ones
 
-                        isFixed = pr.IsFixed;      // Could be a fixed rule for a non-fixed port - use to mean don't send
+                        isFixed = portRule.IsFixed;      // Could be a fixed rule for a non-fixed port - use to mean don't send
 
-                        for (int i = 0; i < pr.Sensors.Count; i++)
+                        for (int i = 0; i < portRule.Sensors.Count; i++)
                         {
-                            sensorTypeId = pr.Sensors[i];
+                            sensorTypeId = portRule.Sensors[i];
                             if (sensorInfo.ContainsKey((sensorTypeId)))
                             {
                                 sensors.Add(new SensorItem()

@@ -67,7 +67,6 @@ namespace GarveDor.Views
                 PageTitle.HorizontalOptions = LayoutOptions.Center;
                 PageTitle.HorizontalTextAlignment = TextAlignment.Center;
                 DeviceName.HorizontalOptions = LayoutOptions.Center;
-                DeviceName.HorizontalOptions = LayoutOptions.Center;
                 DeviceName.HorizontalTextAlignment = TextAlignment.Center;
             }
             else
@@ -111,7 +110,6 @@ namespace GarveDor.Views
 
         private void DateTimeAxis_LabelCreated(object sender, ChartAxisLabelEventArgs e)
         {
-            var dateTimeAxis = (DateTimeAxis) sender;
             if (e.LabelContent == "12:00") e.LabelContent = "Noon";
         }
 

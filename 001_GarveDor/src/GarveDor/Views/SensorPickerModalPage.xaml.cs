@@ -94,8 +94,8 @@ namespace GarveDor.Views
 
         void CheckBox_StateChanged(object sender, StateChangedEventArgs e)
         {
-            SfCheckBox checkbox = (SfCheckBox) sender;
-            var sensor = _sensorInfo.FirstOrDefault(s => s.DisplayName == checkbox.Text);
+            SfCheckBox changedCheckBox = (SfCheckBox) sender;
+            var sensor = _sensorInfo.FirstOrDefault(s => s.DisplayName == changedCheckBox.Text);
             var sensorUnit = sensor.SensorDefaultUnitId;
 
             if (e.IsChecked.GetValueOrDefault())
@@ -114,7 +114,7 @@ namespace GarveDor.Views
 
                 foreach (var checkBox in _checkBoxes)
                 {
-                    if (checkBox != checkbox)
+                    if (checkBox != changedCheckBox)
                     {
                         if (checkBox.IsChecked == false)
                         {
@@ -133,7 +133,7 @@ namespace GarveDor.Views
 
                 foreach (var checkBox in _checkBoxes)
                 {
-                    if (checkBox != checkbox)
+                    if (checkBox != changedCheckBox)
                     {
                         if (checkBox.IsChecked.GetValueOrDefault())
                         {
@@ -154,11 +154,11 @@ namespace GarveDor.Views
                     _sensorUnit2 = null;
                 }
 
-                foreach (var ch in _checkBoxes)
+                foreach (var checkBox in _checkBoxes)
                 {
-                    if (!ch.IsEnabled)
+                    if (!checkBox.IsEnabled)
                     {
-                        ch.IsEnabled = true;
+                        checkBox.IsEnabled = true;
                     }
                 }
             }

@@ -13,14 +13,14 @@ namespace GarveDor.Views
     public partial class SettingsPage : ContentPage
     {
         List<Models.UnitGroup.Preference> _prefs;
-        public bool _themeChanged { get; set; }
+        public bool ThemeChanged { get; set; }
         readonly ViewModels.SettingsViewModel _viewModel;
         bool _safeAreaApplied;
         public SettingsPage()
         {
             InitializeComponent();
 
-            List<Models.NameValuePair> EquipmentOrderList = new List<Models.NameValuePair>
+            List<Models.NameValuePair> equipmentOrderList = new List<Models.NameValuePair>
             {
                 new Models.NameValuePair {Name = "Nested (by Retriever Serial Number)", Value = "nested"},
                 new Models.NameValuePair {Name = "Battery Level, Ascending", Value = "battery,asc"},
@@ -36,7 +36,7 @@ namespace GarveDor.Views
                 new Models.NameValuePair {Name = "Serial Number, Ascending", Value = "sn,asc"},
                 new Models.NameValuePair {Name = "Serial Number, Descending", Value = "sn,desc"},
             };
-            EquipmentOrder.DataSource = EquipmentOrderList;
+            EquipmentOrder.DataSource = equipmentOrderList;
 
             EquipmentOrder.SelectedValuePath = "Value";
             EquipmentOrder.DisplayMemberPath = "Name";
@@ -44,7 +44,7 @@ namespace GarveDor.Views
             Customer.DisplayMemberPath = "Name";
 
             var equipmentOrder = Helpers.Settings.EquipmentOrder;
-            this.EquipmentOrder.SelectedItem = EquipmentOrderList.Find(o => o.Value == equipmentOrder);
+            this.EquipmentOrder.SelectedItem = equipmentOrderList.Find(o => o.Value == equipmentOrder);
 
             BindingContext = _viewModel = new ViewModels.SettingsViewModel();
             _viewModel.PropertyChanged += Handle_ViewModelChanged;
@@ -136,9 +136,9 @@ namespace GarveDor.Views
         {
             base.OnDisappearing();
 
-            if (_themeChanged)
+            if (ThemeChanged)
             {
-                _themeChanged = false;
+                ThemeChanged = false;
                 Application.Current.MainPage = new NavigationPage(new EquipmentPage());
             }
 
@@ -229,16 +229,16 @@ namespace GarveDor.Views
             var mode = ((Models.NameValuePair)this.DisplayMode.SelectedItem).Name;
             if (mode != Helpers.Settings.DisplayMode)
             {
-                _themeChanged = true;
+                ThemeChanged = true;
                 Helpers.Settings.DisplayMode = mode;
 
                 var resources = Application.Current.Resources.MergedDictionaries;
-                var themeDictionaries = resources.OfType<ThemeResources.LightTheme>();
+                var lightThemes = resources.OfType<ThemeResources.LightTheme>();
 
                 if  (Helpers.Settings.DisplayMode == "dark" || (Helpers.Settings.DisplayMode =="default" && App.AppTheme == OSAppTheme.Dark))
                 {
                     Application.Current.Properties["displayMode"] = "dark";
-                    var lightTheme = themeDictionaries.FirstOrDefault();
+                    var lightTheme = lightThemes.FirstOrDefault();
                     if (lightTheme != null)
                     {
                         resources.Remove(lightTheme);
@@ -255,7 +255,7 @@ namespace GarveDor.Views
                     {
                         resources.Remove(darkTheme);
                     }
-                    if (!themeDictionaries.Any())
+                    if (!lightThemes.Any())
                         resources.Add(new ThemeResources.LightTheme());
                     Application.Current.UserAppTheme = OSAppTheme.Light;
                 }

@@ -59,16 +59,16 @@ namespace GarveDor.Views
                     var modelMap = modelData.Map;
 
                     SoilTypeControl.IsVisible = false;
-                    var modelEntry = _viewModel.Configuration.CustomerEquipment.CfgModel?.ID;
-                    if (modelEntry != null && modelMap.ContainsKey((int)modelEntry))
+                    var modelId = _viewModel.Configuration.CustomerEquipment.CfgModel?.ID;
+                    if (modelId != null && modelMap.ContainsKey((int)modelId))
                     {
-                        if (modelMap[(int)modelEntry].NeedsSoilType != 0 && modelMap[(int)modelEntry].SoilTypePorts.Count == 0)
+                        if (modelMap[(int)modelId].NeedsSoilType != 0 && modelMap[(int)modelId].SoilTypePorts.Count == 0)
                         {
                             var soilData = await SoilInfo.Instance;
                             var soilMap = soilData.Map;
-                            if (soilMap.ContainsKey(modelMap[(int)modelEntry].NeedsSoilType))
+                            if (soilMap.ContainsKey(modelMap[(int)modelId].NeedsSoilType))
                             {
-                                var soilList = soilMap[modelMap[(int)modelEntry].NeedsSoilType];
+                                var soilList = soilMap[modelMap[(int)modelId].NeedsSoilType];
                                 SoilTypeControl.IsVisible = true;
                                 SoilType.DataSource = soilList;
                                 SoilType.DisplayMemberPath = "Name";
@@ -145,9 +145,9 @@ namespace GarveDor.Views
                             Model.DataSource = modelMap.Values.Where(m => m.ModelNum.Length == 4 && m.ModelNum.StartsWith("2", StringComparison.InvariantCulture) && !m.ModelNum.StartsWith("2x", StringComparison.InvariantCulture) && !m.IsPup).OrderBy(m => m.ModelNum);
                             Model.DisplayMemberPath = "ModelNum";
                             Model.SelectedValuePath = "ID";
-                            if (_viewModel.Configuration.CustomerEquipment.CfgModel?.ID != null && modelMap.ContainsKey(_viewModel.Configuration.CustomerEquipment.CfgModel.ID) && modelMap[(int)_viewModel.Configuration.CustomerEquipment.CfgModel.ID].ModelNum.Length == 4)
+                            if (_viewModel.Configuration.CustomerEquipment.CfgModel?.ID != null && modelMap.ContainsKey(_viewModel.Configuration.CustomerEquipment.CfgModel.ID) && modelMap[_viewModel.Configuration.CustomerEquipment.CfgModel.ID].ModelNum.Length == 4)
                             {
-                                Model.SelectedItem = modelMap[(int)_viewModel.Configuration.CustomerEquipment.CfgModel.ID];
+                                Model.SelectedItem = modelMap[_viewModel.Configuration.CustomerEquipment.CfgModel.ID];
                             }
                         }
                     }
@@ -302,14 +302,14 @@ namespace GarveDor.Views
                 }
                 else
                 {
-                    foreach (var index in modelEntry.SoilTypePorts)
+                    foreach (var portLetter in modelEntry.SoilTypePorts)
                     {
-                        var i = "ABCDEFGHIJKL".IndexOf(index, StringComparison.Ordinal);
+                        var i = "ABCDEFGHIJKL".IndexOf(portLetter, StringComparison.Ordinal);
                         if (i >= 0)
                         {
                             if (i >= _viewModel.Ports.Count || _viewModel.Ports[i].SoilTypeId == 0)
                             {
-                                await DisplayAlert("Incomplete Configuration", "Please specifiy a soil type (Port " + index + ")", "OK");
+                                await DisplayAlert("Incomplete Configuration", "Please specifiy a soil type (Port " + portLetter + ")", "OK");
                                 return;
                             }
                         }
@@ -418,11 +418,11 @@ namespace GarveDor.Views
 
         private void Handle_SetUploadInterval(object sender, Syncfusion.XForms.ComboBox.SelectionChangedEventArgs e)
         {
-            var intervalIndex = UploadInterval.SelectedValue.ToString();
-            if (intervalIndex != _viewModel.Configuration.WatchDog.UploadInterval)
+            var uploadInterval = UploadInterval.SelectedValue.ToString();
+            if (uploadInterval != _viewModel.Configuration.WatchDog.UploadInterval)
             {
                 _viewModel.IsDirty = true;
-                _viewModel.Configuration.WatchDog.UploadInterval = intervalIndex;
+                _viewModel.Configuration.WatchDog.UploadInterval = uploadInterval;
             }
         }
 
