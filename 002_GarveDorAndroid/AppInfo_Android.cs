@@ -39,8 +39,8 @@ namespace GarveDor.Droid
 
         public string GetCopyRight()
         {
-            var ass = Assembly.GetExecutingAssembly();
-            var attribute = (AssemblyCopyrightAttribute)Attribute.GetCustomAttribute(ass, typeof(AssemblyCopyrightAttribute), false);
+            var assembly = Assembly.GetExecutingAssembly();
+            var attribute = (AssemblyCopyrightAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyCopyrightAttribute), false);
             return attribute == null ? "" : attribute.Copyright;
         }
 
